@@ -602,7 +602,10 @@ public class ObjectDB : MonoBehaviour
         tex.SetPixels(px);
         tex.Apply();
         tex.name = name + "_icon";
-        return Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 100f);
+        // Named like the game's icon assets.
+        Sprite icon = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 100f);
+        icon.name = name;
+        return icon;
     }
 }
 
@@ -1235,7 +1238,26 @@ public class Chat : Terminal
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    private void Update() { m_hideTimer += Time.deltaTime; }
+    private ZRoutedRpc m_rpcOn;
+
+    private void Update()
+    {
+        m_hideTimer += Time.deltaTime;
+        // Each world's network gets the chat's routed call (another player's line).
+        if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != m_rpcOn)
+        {
+            m_rpcOn = ZRoutedRpc.instance;
+            m_rpcOn.Register<int, string>("ChatMessage", RPC_ChatMessage);
+        }
+    }
+
+    /// <summary>A player's chat line from the peer that sent it (type: Talker.Type as a number).</summary>
+    private void RPC_ChatMessage(long sender, int type, string text)
+    {
+        ZNetPeer peer = ZNet.instance != null ? ZNet.instance.GetPeer(sender) : null;
+        PlatformUserID user = peer != null && peer.m_socket != null ? new PlatformUserID(peer.m_socket.GetHostName()) : UserInfo.GetLocalUser().UserId;
+        OnNewChatMessage(user, text, (Talker.Type)type);
+    }
 
     public bool HasFocus() { return s_focus; }
 
@@ -1382,8 +1404,18 @@ public class EnemyHud : MonoBehaviour
     }
 
     private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    /// <summary>The plates' parent.</summary>
+    public GameObject m_hudRoot;
 
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        if (m_hudRoot == null)
+        {
+            m_hudRoot = new GameObject("EnemyHudRoot", typeof(RectTransform));
+            m_hudRoot.transform.SetParent(transform, false);
+        }
+    }
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
@@ -1407,7 +1439,7 @@ public class EnemyHud : MonoBehaviour
             if (p == local || p.IsDead() || m_huds.ContainsKey(p)) continue;
             if (Vector3.Distance(p.transform.position, local.transform.position) > m_maxShowDistance) continue;
             GameObject gui = new GameObject("PlayerHud", typeof(RectTransform));
-            gui.transform.SetParent(transform, false);
+            gui.transform.SetParent(m_hudRoot.transform, false);
             GameObject nameGo = new GameObject("Name", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI));
             nameGo.transform.SetParent(gui.transform, false);
             TMPro.TextMeshProUGUI text = nameGo.GetComponent<TMPro.TextMeshProUGUI>();

@@ -126,7 +126,7 @@ public static class Host
                 case "chat": Chat.instance.Submit(rest); break;
                 case "console": global::Console.instance.TryRunCommand(rest); break;
                 case "wait": Wait(F(a[1])); break;
-                case "goto": me.transform.position = Ground(F(a[1]), F(a[2])); break;
+                case "goto": me.transform.position = Ground(F(a[1]), F(a[2])); HoverText(me); break;
                 case "build":
                     {
                         // The hammer's pieces, or a crop that the cultivator plants.
@@ -226,6 +226,14 @@ public static class Host
         ZInput.Press(key);
     }
 
+    /// <summary>What the crosshair shows there: the hovered object's hover text, "[Hover] text".</summary>
+    static void HoverText(Player me)
+    {
+        GameObject hover = me.GetHoverObject();
+        Hoverable h = hover != null ? hover.GetComponents<MonoBehaviour>().OfType<Hoverable>().FirstOrDefault() : null;
+        if (h != null) Say("[Hover] " + Localization.instance.Localize(h.GetHoverText()));
+    }
+
     static IEnumerable<Piece> Hammer()
     {
         PieceTable table = PieceManager.Instance.GetPieceTable("Hammer");
@@ -270,6 +278,7 @@ public static class Host
     static void As(string name, string method, List<string> args)
     {
         if (!Peers.TryGetValue(name, out ZNetPeer peer)) { Say("No such player online: " + name); return; }
+        if (method == "build") { RemoteBuild(peer, args); return; }
         object[] values = args.Select(s =>
         {
             string v = s.Substring(2);
@@ -282,7 +291,23 @@ public static class Host
                 default: return v;
             }
         }).ToArray();
-        ZRoutedRpc.instance.Deliver(peer.m_uid, method, values);
+        if (ZRoutedRpc.instance.Deliver(peer.m_uid, method, values)) return;
+        // Not a call of the game's own: a per-object call (ZNetView RPC) to the nearest object
+        // that takes it, as that player's game sends it to the object they use.
+        Vector3 at = Remote.TryGetValue(name, out Player p) && p != null ? p.transform.position : peer.m_refPos;
+        foreach (ZNetView nv in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+            .Where(v => v != null && v.IsValid()).OrderBy(v => Vector3.Distance(v.transform.position, at)))
+            if (nv.Deliver(peer.m_uid, method, values)) return;
+    }
+
+    /// <summary>"as NAME build PREFAB X Z [YAW]": that player places a piece; it arrives here as a
+    /// new object that this player created.</summary>
+    static void RemoteBuild(ZNetPeer peer, List<string> a)
+    {
+        GameObject prefab = Hammer().Select(p => p.gameObject).FirstOrDefault(p => p.name == a[0]) ?? ZNetScene.instance.GetPrefab(a[0]);
+        if (prefab == null || prefab.GetComponent<Piece>() == null) { Say("No such piece: " + a[0]); return; }
+        GameObject go = UnityEngine.Object.Instantiate(prefab, Ground(F(a[1]), F(a[2])), Quaternion.Euler(0f, a.Count > 3 ? F(a[3]) : 0f, 0f));
+        go.GetComponent<Piece>().SetCreator(peer.m_playerID);
     }
 
     // ------------------------------------------------------------------ the guild window as text
@@ -291,6 +316,7 @@ public static class Host
     {
         if (GUIManager.CustomGUIFront != null) yield return GUIManager.CustomGUIFront;
         if (Hud.instance != null && Hud.instance.m_rootObject != null) yield return Hud.instance.m_rootObject;
+        if (EnemyHud.instance != null && EnemyHud.instance.m_hudRoot != null) yield return EnemyHud.instance.m_hudRoot;
     }
 
     static List<T> Visible<T>() where T : Component
@@ -301,7 +327,7 @@ public static class Host
         return all;
     }
 
-    /// <summary>Prints the open windows: texts, [buttons] ([(greyed)] when not interactable),
+    /// <summary>Prints the open windows, the HUD and the name plates: texts, [buttons] ([(greyed)] when not interactable),
     /// {n: input fields}, &lt;n: toggles&gt;, (icon: name) and (bar: n%).</summary>
     public static void Show()
     {
@@ -325,6 +351,8 @@ public static class Host
         if (tg != null) { Say("<" + ++toggles + ": " + (tg.isOn ? "on" : "off") + " " + Label(t) + ">"); return; }
         Text text = t.GetComponent<Text>();
         if (text != null && text.enabled && Strip(text.text).Trim().Length > 0) Say(Strip(text.text));
+        TMPro.TMP_Text tmp = t.GetComponent<TMPro.TMP_Text>();
+        if (tmp != null && tmp.enabled && Strip(tmp.text).Trim().Length > 0) Say(Strip(tmp.text));
         Image img = t.GetComponent<Image>();
         if (img != null && img.enabled && img.preserveAspect && img.sprite != null && img.sprite.name.Length > 0) Say("(icon: " + img.sprite.name + ")");
         if (t.name == "Fill" && t is RectTransform rt) Say("(bar: " + Math.Round(rt.anchorMax.x * 100) + "%)");

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Guilds.Tests
+{
+    /// <summary>Boots the stand-in game with the plug-in once, as the example does; each test then
+    /// opens a world of its own (a new data file, a new local player with an empty inventory).</summary>
+    public class GameFixture
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "guilds-tests-" + Guid.NewGuid().ToString("N"));
+        public static string Boot = "";
+        static int _worlds;
+
+        public GameFixture()
+        {
+            Directory.CreateDirectory(Root);
+            Boot = Capture(() => Host.Boot(Root, false, "boot", typeof(Plugin).Assembly));
+        }
+
+        public static string ConfigDir => BepInEx.Paths.ConfigPath;
+
+        /// <summary>Opens a new world with a name of its own and returns that name.</summary>
+        public static string NewWorld()
+        {
+            string name = "w" + ++_worlds;
+            Capture(() => Host.OpenWorld(name));
+            return name;
+        }
+
+        /// <summary>Does the player's actions, one line each, and returns what the player saw.</summary>
+        public static string Play(params string[] lines)
+        {
+            return Capture(() => { foreach (string l in lines) Host.Do(l); });
+        }
+
+        public static string Capture(Action a)
+        {
+            TextWriter old = System.Console.Out;
+            StringWriter w = new StringWriter();
+            System.Console.SetOut(w);
+            try { a(); }
+            finally { System.Console.SetOut(old); }
+            return w.ToString();
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+}

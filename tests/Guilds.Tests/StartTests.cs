@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Jotunn.Managers;
+using Xunit;
+
+namespace Guilds.Tests
+{
+    [Collection("game")]
+    public class StartTests
+    {
+        /// <summary>The server's record of the guild with this tag, or null.</summary>
+        internal static Guild Guild(string tag)
+        {
+            return HarmonyLib.Traverse.Create(typeof(GuildServer)).Field("Guilds").GetValue<System.Collections.Generic.List<Guild>>().Find(g => g.Tag == tag);
+        }
+
+        internal static string Found(string name, string tag)
+        {
+            return GameFixture.Play("spawn Coins 1000", "key F9", "click FOUND", "fill 1 " + name, "fill 2 " + tag, "click Found the guild", "key Escape");
+        }
+
+        [Fact]
+        public void LoadWritesConfigAndRegistersPiecesAndCommand()
+        {
+            Assert.Contains("[Info   :Guilds] Guilds 1.5.1 loaded.", GameFixture.Boot);
+            string cfg = File.ReadAllText(Path.Combine(GameFixture.ConfigDir, Plugin.PluginGUID + ".cfg"));
+            foreach (string s in new[] { "1 - Client", "2 - Server", "3 - Integrations", "4 - Progression", "5 - Territory", "6 - Upgrades", "7 - Map", "8 - Buildings", "9 - Debug" })
+                Assert.Contains("[" + s + "]", cfg);
+            var guild = PieceManager.Instance.GetPieceTable("Hammer").m_pieces.Select(p => p.GetComponent<Piece>())
+                .Where(p => p.m_category == PieceManager.Instance.AddPieceCategory("Hammer", "Guild")).ToList();
+            Assert.Equal(23, guild.Count);
+            Assert.Contains(guild, p => p.name == Banner.PrefabName && p.m_resources.Any(r => r.m_resItem.name == "DeerHide" && r.m_amount == 4));
+            Assert.All(guild, p => Assert.NotEmpty(p.m_resources));
+            GameFixture.NewWorld();
+            Assert.Contains("No guilds.", GameFixture.Play("console guildadmin list"));
+        }
+
+        [Fact]
+        public void WindowOpensAndClosesOnlyWhenItMay()
+        {
+            GameFixture.NewWorld();
+            Assert.Contains("FOUND A GUILD", GameFixture.Play("key F9", "show"));
+            Assert.Equal("", GameFixture.Play("key F9", "show"));
+            GameFixture.Play("key F9");
+            Assert.Equal("", GameFixture.Play("key Escape", "show"));
+
+            Chat.s_focus = true;
+            Assert.False(Open());
+            Chat.s_focus = false;
+            Minimap.s_open = true;
+            Assert.False(Open());
+            Minimap.s_open = false;
+            Menu.s_visible = true;
+            Assert.False(Open());
+            Menu.s_visible = false;
+            InventoryGui.s_visible = true;
+            Assert.True(Open());
+            Assert.False(InventoryGui.IsVisible());
+
+            // F9 while typing in a field of the window does not close it; Escape does.
+            GameFixture.Play("key F9", "click FOUND");
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
+            var field = GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.InputField>(false).First();
+            field.ActivateInputField();
+            GameFixture.Play("key F9");
+            Assert.True(GuildUI.IsOpen);
+            field.DeactivateInputField();
+            GameFixture.Play("key Escape");
+
+            GameFixture.Play("die");
+            Player.m_localPlayer.Die();
+            Assert.False(Open());
+            GameFixture.Play("wait 3");
+        }
+
+        static bool Open()
+        {
+            GameFixture.Play("key F9");
+            bool open = GuildUI.IsOpen;
+            if (open) GameFixture.Play("key Escape");
+            return open;
+        }
+
+        [Fact]
+        public void LanguageChangeRebuildsTheOpenWindow()
+        {
+            GameFixture.NewWorld();
+            GameFixture.Play("key F9");
+            Plugin.Language.Value = GuildLanguage.Polish;
+            string pl = GameFixture.Play("show");
+            Plugin.Language.Value = GuildLanguage.English;
+            string en = GameFixture.Play("show", "key Escape");
+            Assert.Contains("ZAŁÓŻ GILDIĘ", pl);
+            Assert.Contains("FOUND A GUILD", en);
+        }
+
+        [Fact]
+        public void GuildComesBackWholeAfterTheWorldIsReopened()
+        {
+            string world = GameFixture.NewWorld();
+            Found("Iron Wolves", "IW");
+            GameFixture.Play("join Bob 5 5", "as Bob Guilds_Create \"s:Bob Guild\" s:BOB s:FF8C42 s:TrophyDeer i:1000",
+                "pin 10 20 !Copper", "spawn Wood 20");
+            var g = Guild("IW");
+            Guild("BOB").Relations[g.Id] = Relation.War;
+            g.Relations[Guild("BOB").Id] = Relation.War;
+            g.Xp = 1234; g.Upgrades["vault"] = 1; g.Coins = 77;
+            g.Vault.Add(new ItemRecord { Prefab = "Wood", Stack = 20 });
+            GuildServer.Unload();
+
+            GameFixture.NewWorld();
+            Assert.Null(Guild("IW"));
+            Host.OpenWorld(world);
+            var back = Guild("IW");
+            Assert.Equal("Iron Wolves", back.Name);
+            Assert.Equal("Ragnar", back.Leader.Name);
+            Assert.Equal(4, back.Ranks.Count);
+            Assert.Equal(77, back.Coins);
+            Assert.Equal(20, back.Vault.Single().Stack);
+            Assert.Equal(LogKind.Created, back.Log[0].Kind);
+            Assert.Equal(1234, back.Xp);
+            Assert.Equal(1, back.Tier("vault"));
+            Assert.Equal(Relation.War, back.RelationWith(Guild("BOB").Id));
+            Assert.Equal("Copper", back.Pins.Single().Text);
+            Assert.True(File.Exists(Path.Combine(GameFixture.ConfigDir, "Guilds", world + ".dat.bak")));
+        }
+
+        [Fact]
+        public void AnotherWorldShowsOnlyItsOwnGuildsAndSpawnBringsTheBar()
+        {
+            string first = GameFixture.NewWorld();
+            Found("Iron Wolves", "IW");
+            GameFixture.NewWorld();
+            Assert.True(File.Exists(Path.Combine(GameFixture.ConfigDir, "Guilds", first + ".dat")));
+            Assert.Contains("There are no guilds yet.", GameFixture.Play("key F9", "show", "key Escape"));
+
+            // Back in the first world the member sees the guild bar without opening the window.
+            Host.OpenWorld(first);
+            Assert.Contains("[IW] Level 1", GameFixture.Play("wait 1", "show"));
+        }
+    }
+}
