@@ -1104,7 +1104,7 @@ namespace Guilds
             {
                 if (outgoing == Proposal.Alliance) SetDiplo(_dMain, DiploOp.Cancel, Loc.T("d_btn_cancel"), allowed);
                 else SetDiplo(_dMain, DiploOp.ProposeAlliance, Loc.T("d_btn_alliance"), allowed);
-                SetDiplo(_dSecond, DiploOp.DeclareWar, Loc.T(""), allowed);
+                SetDiplo(_dSecond, DiploOp.DeclareWar, Loc.T("d_btn_war"), allowed);
             }
 
             if (!allowed) SetBtn(_dSecond, Loc.T("d_no_perm"), false);

@@ -226,10 +226,11 @@ namespace Guilds
             // tries to remove it; only Update drops it once the owner goes stale or leaves the
             // guild.
             foreach (Minimap.PinData p in MemberPins.Values) if (p == pin) return false;
-            // Removing a shared pin by hand also asks the server to delete it and forgets it
-            // locally; the map's own removal still proceeds because true is returned.
+            // Removing a shared pin by hand forgets it locally, then asks the server to delete it
+            // (on a host the server's pin list comes back at once); the map's own removal still
+            // proceeds because true is returned.
             foreach (KeyValuePair<long, Minimap.PinData> kv in GuildPins)
-                if (kv.Value == pin) { GuildClient.RemovePin(kv.Key); GuildPins.Remove(kv.Key); break; }
+                if (kv.Value == pin) { GuildPins.Remove(kv.Key); GuildClient.RemovePin(kv.Key); break; }
             return true;
         }
     }

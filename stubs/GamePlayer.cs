@@ -176,6 +176,30 @@ public class Player : Humanoid
 
     public bool InPlaceMode() { return m_buildPieces != null; }
 
+    /// <summary>Items lying this close are picked up by themselves (where the inventory has room).</summary>
+    public float m_autoPickupRange = 2f;
+
+    protected override void Update()
+    {
+        base.Update();
+        if (this == m_localPlayer && !m_dead) AutoPickup();
+    }
+
+    private void AutoPickup()
+    {
+        foreach (ItemDrop drop in ItemDrop.s_instances.ToArray())
+        {
+            if (drop == null || !drop.m_autoPickup || !drop.gameObject.activeInHierarchy) continue;
+            if (Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;
+            ItemDrop.ItemData item = drop.m_itemData;
+            int stack = item.m_stack;
+            if (!GetInventory().CanAddItem(item) || !GetInventory().AddItem(item)) continue;
+            drop.m_autoPickup = false;
+            UnityEngine.Object.Destroy(drop.gameObject);
+            Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, stack, item.GetIcon());
+        }
+    }
+
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInHud = true)
     {
         if (this != m_localPlayer || MessageHud.instance == null) return;
@@ -613,6 +637,10 @@ public class ObjectDB : MonoBehaviour
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    /// <summary>Whether a player walking by picks it up by itself.</summary>
+    public bool m_autoPickup = true;
+    /// <summary>The items lying in the world.</summary>
+    public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     private void Awake()
     {
@@ -621,7 +649,10 @@ public class ItemDrop : MonoBehaviour
         else m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        s_instances.Add(this);
     }
+
+    private void OnDestroy() { s_instances.Remove(this); }
 
     /// <summary>What every item of one kind shares.</summary>
     public class SharedData
@@ -1364,6 +1395,28 @@ public class Hud : MonoBehaviour
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    // The local player's status effects, one line each (name and seconds left).
+    private readonly List<Text> m_statusEffects = new List<Text>();
+
+    private void Update()
+    {
+        List<StatusEffect> effects = Player.m_localPlayer != null ? Player.m_localPlayer.GetSEMan().GetStatusEffects() : new List<StatusEffect>();
+        for (int i = 0; i < Math.Max(effects.Count, m_statusEffects.Count); i++)
+        {
+            if (i >= m_statusEffects.Count)
+            {
+                GameObject go = new GameObject("StatusEffect", typeof(RectTransform));
+                go.transform.SetParent(m_rootObject.transform, false);
+                m_statusEffects.Add(go.AddComponent<Text>());
+            }
+            Text t = m_statusEffects[i];
+            t.gameObject.SetActive(i < effects.Count);
+            if (i >= effects.Count) continue;
+            float left = effects[i].GetRemaningTime();
+            t.text = Localization.instance.Localize(effects[i].m_name) + (left > 0f ? " " + Mathf.CeilToInt(left) + "s" : "");
+        }
+    }
 
     /// <summary>Host: the whole game GUI of a client (HUD, messages, chat, console, map, nameplates, inventory, menus).</summary>
     public static GameObject CreateGui()

@@ -82,9 +82,14 @@ public static class Host
         Remote.Clear();
         Peers.Clear();
         if (ZNet.instance != null) ZNet.instance.Shutdown();
+        // The map and its pins belong to the world.
+        if (Minimap.instance != null) foreach (Minimap.PinData pin in Minimap.instance.m_pins.ToArray()) Minimap.instance.RemovePin(pin);
+        // So do the items lying on the ground.
+        foreach (ItemDrop drop in ItemDrop.s_instances.ToArray()) if (drop != null) UnityEngine.Object.Destroy(drop.gameObject);
         if (_world != null) UnityEngine.Object.Destroy(_world);
         _world = null;
-        Frames(1);
+        // The character goes at the end of the first frame; the game then runs without one (menus).
+        Frames(2);
     }
 
     public static void Frames(int n)
@@ -124,7 +129,17 @@ public static class Host
                 case "fill": Fill(int.Parse(a[1]), rest.Substring(rest.IndexOf(' ') + 1)); break;
                 case "tick": Tick(int.Parse(a[1])); break;
                 case "chat": Chat.instance.Submit(rest); break;
-                case "console": global::Console.instance.TryRunCommand(rest); break;
+                case "console":
+                    if (global::Console.instance == null) Say("A dedicated server has no console.");
+                    else
+                    {
+                        // The console is open while the player types a command in it (answers print there).
+                        bool was = global::Console.s_visible;
+                        global::Console.s_visible = true;
+                        try { global::Console.instance.TryRunCommand(rest); }
+                        finally { global::Console.s_visible = was; }
+                    }
+                    break;
                 case "wait": Wait(F(a[1])); break;
                 case "goto": me.transform.position = Ground(F(a[1]), F(a[2])); HoverText(me); break;
                 case "build":
@@ -144,6 +159,7 @@ public static class Host
                         HitData hit = new HitData { m_point = w.transform.position };
                         hit.m_damage.m_blunt = F(a[3]);
                         w.Damage(hit);
+                        Say(Utils.GetPrefabName(w.gameObject) + " health: " + Math.Round(w.GetHealth(), 1) + " / " + w.m_health);
                         break;
                     }
                 case "spawn": global::Console.instance.TryRunCommand("spawn " + rest); break;
@@ -155,7 +171,11 @@ public static class Host
                     Game.instance.IncrementPlayerStat((PlayerStatType)Enum.Parse(typeof(PlayerStatType), a[1], true), a.Count > 2 ? F(a[2]) : 1f);
                     break;
                 case "kill": me.OnKilledEnemy(a[1], Bosses.Contains(a[1])); break;
-                case "die": me.Die(); Wait(3f); break;
+                case "die":
+                    me.Die();
+                    Wait(3f);
+                    if (Player.m_localPlayer != null) Say("Respawned at " + Math.Round(Player.m_localPlayer.transform.position.x) + " " + Math.Round(Player.m_localPlayer.transform.position.z));
+                    break;
                 case "pin": Minimap.instance.NamePin(Ground(F(a[1]), F(a[2])), Minimap.PinType.Icon0, rest.Substring(rest.IndexOf(' ', rest.IndexOf(' ') + 1) + 1)); break;
                 case "unpin":
                     {
@@ -428,11 +448,38 @@ public static class Host
             Gear(odb, "HelmetBronze", ItemDrop.ItemData.ItemType.Helmet);
             Gear(odb, "ArmorBronzeChest", ItemDrop.ItemData.ItemType.Chest);
 
+            // The game's own words for its items and keys.
+            foreach (GameObject item in odb.m_items)
+                Localization.instance.AddWord(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name,
+                    System.Text.RegularExpressions.Regex.Replace(item.name, "(?<=[a-z])(?=[A-Z])", " "));
+            Localization.instance.AddWord("KEY_Use", "E");
+            Localization.instance.AddWord("msg_added", "Added");
+
             GameObject tableGo = new GameObject("_HammerPieceTable");
             tableGo.SetActive(false);
             PieceTable table = tableGo.AddComponent<PieceTable>();
             odb.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
             Pieces(table);
+            WorldObjects();
+        }
+
+        /// <summary>A tree and a rock of the world (the spawn devcommand stands them in front of the player).</summary>
+        static void WorldObjects()
+        {
+            GameObject holder = new GameObject("_WorldPrefabs");
+            holder.SetActive(false);
+            foreach (string n in new[] { "Beech1", "Rock_3" })
+            {
+                GameObject go = new GameObject(n);
+                go.transform.SetParent(holder.transform, false);
+                go.AddComponent<ZNetView>();
+                if (n == "Beech1") go.AddComponent<TreeBase>(); else go.AddComponent<MineRock5>();
+                GameObject model = new GameObject("model");
+                model.transform.SetParent(go.transform, false);
+                model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = n };
+                model.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, 1f);
+                ZNetScene.instance.AddPrefab(go);
+            }
         }
 
         static void Gear(ObjectDB odb, string name, ItemDrop.ItemData.ItemType type)
@@ -473,6 +520,7 @@ public static class Host
                 go.AddComponent<ZNetView>();
                 Piece piece = go.AddComponent<Piece>();
                 piece.m_name = "$piece_" + d[0];
+                Localization.instance.AddWord(piece.m_name, d[0].Replace('_', ' '));
                 piece.m_resources = d[1].Split(',').Select(r => new Piece.Requirement
                 {
                     m_resItem = odb.GetItemPrefab(r.Split(':')[0]).GetComponent<ItemDrop>(),
