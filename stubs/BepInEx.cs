@@ -5,281 +5,136 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
+using BepInEx.Configuration;
+using BepInEx.Logging;
 
 namespace BepInEx
 {
-    /// <summary>Folders of the loader. The host sets ConfigPath before it creates plugins.</summary>
     public static class Paths
     {
-        public static string ConfigPath { get; set; } =
-            System.IO.Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+        public static string ConfigPath; // set by the host before it creates plugins
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; protected set; }
-        public string Name { get; protected set; }
-        public Version Version { get; protected set; }
-
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            Version v;
-            this.Version = System.Version.TryParse(Version, out v) ? v : new Version(0, 0);
-        }
+        public readonly string GUID, Name;
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
-        public enum DependencyFlags
-        {
-            HardDependency = 1,
-            SoftDependency = 2,
-        }
-
-        public string DependencyGUID { get; protected set; }
-        public DependencyFlags Flags { get; protected set; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
-    /// <summary>
-    /// Base of every plugin: a MonoBehaviour that gets its own config file
-    /// (Paths.ConfigPath/&lt;GUID&gt;.cfg) and a logger named after the plugin when it is created.
-    /// </summary>
+    /// <summary>Base of every plugin: its config file is Paths.ConfigPath/GUID.cfg, its logger is named after it.</summary>
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public Configuration.ConfigFile Config { get; }
-        protected Logging.ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+        protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
-            var attrs = GetType().GetCustomAttributes(typeof(BepInPlugin), true);
-            BepInPlugin meta = attrs.Length > 0 ? (BepInPlugin)attrs[0] : null;
-            string guid = meta != null ? meta.GUID : GetType().FullName;
-            string name = meta != null ? meta.Name : GetType().Name;
-            Logger = new Logging.ManualLogSource(name);
-            Config = new Configuration.ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, guid + ".cfg"), false, meta);
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            Logger = new ManualLogSource(meta.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
     }
 }
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel
-    {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-    }
-
-    /// <summary>A named log source; each line goes to standard output as "[Info   :Name] text".</summary>
+    /// <summary>Prints each line to standard output as "[Info   :Name] text".</summary>
     public class ManualLogSource
     {
-        private static readonly object Gate = new object();
+        private readonly string _name;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _name = sourceName; }
 
-        public ManualLogSource(string sourceName)
-        {
-            SourceName = sourceName;
-        }
+        public void LogError(object data) { Log("Error", data); }
+        public void LogWarning(object data) { Log("Warning", data); }
+        public void LogInfo(object data) { Log("Info", data); }
 
-        public void Log(LogLevel level, object data)
-        {
-            string line = "[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + (data != null ? data.ToString() : "");
-            lock (Gate) System.Console.WriteLine(line);
-        }
-
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
-        public void LogError(object data) { Log(LogLevel.Error, data); }
-        public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
-        public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
+        private void Log(string level, object data) { System.Console.WriteLine("[" + level.PadRight(7) + ":" + _name + "] " + data); }
     }
 }
 
 namespace BepInEx.Configuration
 {
-    /// <summary>Section and key of one setting.</summary>
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
-    {
-        public string Section { get; }
-        public string Key { get; }
-
-        public ConfigDefinition(string section, string key)
-        {
-            if (string.IsNullOrWhiteSpace(section)) throw new ArgumentException("Section is empty", nameof(section));
-            if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Key is empty", nameof(key));
-            Section = section.Trim();
-            Key = key.Trim();
-        }
-
-        public bool Equals(ConfigDefinition other)
-        {
-            return other != null && Section == other.Section && Key == other.Key;
-        }
-
-        public override bool Equals(object obj) { return Equals(obj as ConfigDefinition); }
-        public override int GetHashCode() { return (Section.GetHashCode() * 397) ^ Key.GetHashCode(); }
-        public override string ToString() { return Section + "." + Key; }
-    }
-
-    /// <summary>Text shown above a setting and, optionally, the values it accepts.</summary>
     public class ConfigDescription
     {
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
+        internal readonly string Description;
+        internal readonly AcceptableValueBase AcceptableValues;
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
-    /// <summary>Limits the values of a setting.</summary>
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
+        internal abstract object Clamp(object value);
     }
 
-    /// <summary>A range from MinValue to MaxValue; values outside it are clamped.</summary>
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public virtual T MinValue { get; }
-        public virtual T MaxValue { get; }
+        private readonly T _min, _max;
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue");
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
+        public AcceptableValueRange(T minValue, T maxValue) { _min = minValue; _max = maxValue; }
 
-        public override object Clamp(object value)
+        internal override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (_min.CompareTo(value) > 0) return _min;
+            if (_max.CompareTo(value) < 0) return _max;
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        }
-
-        public override string ToDescriptionString()
-        {
-            return "# Acceptable value range: From " + ConfigFile.Serialize(MinValue, typeof(T)) + " to " + ConfigFile.Serialize(MaxValue, typeof(T));
         }
     }
 
-    /// <summary>One bound setting, untyped.</summary>
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
+        internal string Section, Key;
+        internal ConfigDescription Description;
         public abstract object BoxedValue { get; set; }
-
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
-        {
-            ConfigFile = configFile;
-            Definition = definition;
-            SettingType = settingType;
-            Description = description ?? ConfigDescription.Empty;
-            DefaultValue = ClampValue(defaultValue);
-        }
-
-        public string GetSerializedValue() { return ConfigFile.Serialize(BoxedValue, SettingType); }
-
-        /// <summary>Sets the value from its text form; text that does not parse leaves the value as it is.</summary>
-        public void SetSerializedValue(string value)
-        {
-            object parsed;
-            if (ConfigFile.TryDeserialize(value, SettingType, out parsed)) BoxedValue = parsed;
-            else ConfigFile.Log.LogWarning("Config value of setting \"" + Definition + "\" could not be parsed and will be ignored: " + value);
-        }
-
-        protected object ClampValue(object value)
-        {
-            if (Description.AcceptableValues != null) return Description.AcceptableValues.Clamp(value);
-            return value;
-        }
-
-        /// <summary>Fires the change events and saves the file when the file saves on every set.</summary>
-        protected void OnSettingChanged(object sender)
-        {
-            ConfigFile.OnSettingChanged(sender, this);
-        }
-
-        /// <summary>The setting as it stands in the file: description, type, default, range, value.</summary>
-        public void WriteDescription(StringBuilder sb)
-        {
-            if (!string.IsNullOrEmpty(Description.Description))
-            {
-                foreach (string line in Description.Description.Replace("\r", "").Split('\n'))
-                    sb.Append("## ").Append(line).Append('\n');
-            }
-            sb.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
-            sb.Append("# Default value: ").Append(ConfigFile.Serialize(DefaultValue, SettingType)).Append('\n');
-            if (Description.AcceptableValues != null)
-                sb.Append(Description.AcceptableValues.ToDescriptionString()).Append('\n');
-            else if (SettingType.IsEnum)
-                sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(SettingType))).Append('\n');
-        }
     }
 
-    /// <summary>One bound setting. Setting Value clamps it, fires SettingChanged and saves the file.</summary>
+    /// <summary>One setting. Setting Value clamps it, fires SettingChanged and saves the file.</summary>
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private T _typedValue;
+        private readonly ConfigFile _file;
+        private T _value;
 
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T value, ConfigDescription description)
         {
-            _typedValue = (T)DefaultValue;
+            _file = file;
+            Section = section;
+            Key = key;
+            Description = description;
+            _value = Clamp(value);
+        }
+
+        private T Clamp(T value)
+        {
+            return Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
         }
 
         public T Value
         {
-            get { return _typedValue; }
+            get { return _value; }
             set
             {
-                T v = (T)ClampValue(value);
-                if (Equals(_typedValue, v)) return;
-                _typedValue = v;
-                if (SettingChanged != null) SettingChanged(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                value = Clamp(value);
+                if (Equals(_value, value)) return;
+                _value = value;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+                _file.Save();
             }
         }
 
@@ -290,249 +145,61 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
-
-    /// <summary>
-    /// A .cfg file of settings. Every Bind writes the file; a value already in the file is read
-    /// back when its setting is bound, so a changed value survives a restart.
-    /// </summary>
+    /// <summary>A .cfg file of settings. Every Bind writes the file; a value already in the file is
+    /// read back when its setting is bound, so a changed value survives a restart.</summary>
     public class ConfigFile
     {
-        internal static readonly Logging.ManualLogSource Log = new Logging.ManualLogSource("BepInEx");
-
-        private readonly object _lock = new object();
+        private readonly string _path;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-        // Values read from the file whose setting has not been bound (yet).
-        private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
-        private readonly BepInPlugin _owner;
+        private readonly Dictionary<(string, string), string> _read = new Dictionary<(string, string), string>();
 
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string path)
         {
-            ConfigFilePath = System.IO.Path.GetFullPath(configPath);
-            _owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            _path = path;
+            if (!File.Exists(path)) return;
+            string section = "";
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                string line = raw.Trim();
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
+                else if (!line.StartsWith("#") && eq > 0) _read[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+            }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
+            return Bind(section, key, defaultValue, new ConfigDescription(description));
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        }
-
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
-        {
-            if (!IsSupported(typeof(T))) throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system");
-            lock (_lock)
+            T value = defaultValue;
+            if (_read.TryGetValue((section, key), out string text))
             {
-                foreach (ConfigEntryBase e in _entries)
-                {
-                    if (!e.Definition.Equals(configDefinition)) continue;
-                    var typed = e as ConfigEntry<T>;
-                    if (typed == null) throw new ArgumentException("The setting " + configDefinition + " is already bound with another type");
-                    return typed;
-                }
-                var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
-                _entries.Add(entry);
-                string stored;
-                if (_orphans.TryGetValue(configDefinition, out stored))
-                {
-                    _orphans.Remove(configDefinition);
-                    bool save = SaveOnConfigSet;
-                    SaveOnConfigSet = false;
-                    try { entry.SetSerializedValue(stored); }
-                    finally { SaveOnConfigSet = save; }
-                }
-                if (SaveOnConfigSet) Save();
-                return entry;
+                try { value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+                catch (Exception) { } // unreadable: the default
             }
+            var entry = new ConfigEntry<T>(this, section, key, value, description);
+            _entries.Add(entry);
+            Save();
+            return entry;
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        internal void Save()
         {
-            var def = new ConfigDefinition(section, key);
-            lock (_lock)
+            var sb = new StringBuilder();
+            foreach (var section in _entries.GroupBy(e => e.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
-                foreach (ConfigEntryBase e in _entries)
+                sb.Append('[').Append(section.Key).Append("]\n");
+                foreach (ConfigEntryBase e in section)
                 {
-                    if (e.Definition.Equals(def) && e is ConfigEntry<T>) { entry = (ConfigEntry<T>)e; return true; }
+                    sb.Append("\n## ").Append(e.Description.Description).Append('\n');
+                    sb.Append(e.Key).Append(" = ").Append(Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture)).Append('\n');
                 }
+                sb.Append('\n');
             }
-            entry = null;
-            return false;
-        }
-
-        public int Count { get { lock (_lock) return _entries.Count; } }
-
-        /// <summary>Rereads the file: bound settings take the values written there.</summary>
-        public void Reload()
-        {
-            lock (_lock)
-            {
-                _orphans.Clear();
-                string section = "";
-                foreach (string raw in File.ReadAllLines(ConfigFilePath))
-                {
-                    string line = raw.Trim();
-                    if (line.Length == 0 || line.StartsWith("#")) continue;
-                    if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
-                    int eq = line.IndexOf('=');
-                    if (eq <= 0 || section.Length == 0) continue;
-                    string key = line.Substring(0, eq).Trim();
-                    string value = line.Substring(eq + 1).Trim();
-                    if (key.Length == 0) continue;
-                    _orphans[new ConfigDefinition(section, key)] = value;
-                }
-                bool save = SaveOnConfigSet;
-                SaveOnConfigSet = false;
-                try
-                {
-                    foreach (ConfigEntryBase e in _entries)
-                    {
-                        string stored;
-                        if (!_orphans.TryGetValue(e.Definition, out stored)) continue;
-                        _orphans.Remove(e.Definition);
-                        e.SetSerializedValue(stored);
-                    }
-                }
-                finally { SaveOnConfigSet = save; }
-            }
-            if (ConfigReloaded != null) ConfigReloaded(this, EventArgs.Empty);
-        }
-
-        /// <summary>Writes every setting (and values read from the file that nothing bound) to the file.</summary>
-        public void Save()
-        {
-            lock (_lock)
-            {
-                var sb = new StringBuilder();
-                if (_owner != null)
-                {
-                    sb.Append("## Settings file was created by plugin ").Append(_owner.Name).Append(" v").Append(_owner.Version).Append('\n');
-                    sb.Append("## Plugin GUID: ").Append(_owner.GUID).Append('\n').Append('\n');
-                }
-                var sections = new SortedDictionary<string, List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>>(StringComparer.Ordinal);
-                foreach (ConfigEntryBase e in _entries) Add(sections, e.Definition, e);
-                foreach (var kv in _orphans) Add(sections, kv.Key, null);
-                foreach (var sec in sections)
-                {
-                    sb.Append('[').Append(sec.Key).Append(']').Append('\n');
-                    foreach (var item in sec.Value)
-                    {
-                        sb.Append('\n');
-                        if (item.Value != null)
-                        {
-                            item.Value.WriteDescription(sb);
-                            sb.Append(item.Key.Key).Append(" = ").Append(item.Value.GetSerializedValue()).Append('\n');
-                        }
-                        else sb.Append(item.Key.Key).Append(" = ").Append(_orphans[item.Key]).Append('\n');
-                    }
-                    sb.Append('\n');
-                }
-                string dir = System.IO.Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(ConfigFilePath, sb.ToString(), new UTF8Encoding(false));
-            }
-        }
-
-        private static void Add(SortedDictionary<string, List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>> sections, ConfigDefinition def, ConfigEntryBase e)
-        {
-            List<KeyValuePair<ConfigDefinition, ConfigEntryBase>> list;
-            if (!sections.TryGetValue(def.Section, out list)) { list = new List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>(); sections[def.Section] = list; }
-            list.Add(new KeyValuePair<ConfigDefinition, ConfigEntryBase>(def, e));
-        }
-
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
-        {
-            if (SettingChanged != null) SettingChanged(sender, new SettingChangedEventArgs(changed));
-            if (SaveOnConfigSet) Save();
-        }
-
-        // ---------------------------------------------------------------- value text
-
-        private static bool IsSupported(Type t)
-        {
-            return t == typeof(string) || t == typeof(bool) || t.IsEnum || t == typeof(int) || t == typeof(long)
-                || t == typeof(short) || t == typeof(byte) || t == typeof(uint) || t == typeof(ulong)
-                || t == typeof(float) || t == typeof(double) || t == typeof(decimal);
-        }
-
-        /// <summary>Text form of a value: numbers in the invariant culture, enums by name, booleans lower case.</summary>
-        internal static string Serialize(object value, Type t)
-        {
-            if (value == null) return "";
-            if (t == typeof(string)) return Escape((string)value);
-            if (t == typeof(bool)) return (bool)value ? "true" : "false";
-            if (t.IsEnum) return value.ToString();
-            if (t == typeof(float)) return ((float)value).ToString("R", CultureInfo.InvariantCulture);
-            if (t == typeof(double)) return ((double)value).ToString("R", CultureInfo.InvariantCulture);
-            return Convert.ToString(value, CultureInfo.InvariantCulture);
-        }
-
-        internal static bool TryDeserialize(string text, Type t, out object value)
-        {
-            value = null;
-            text = text ?? "";
-            try
-            {
-                if (t == typeof(string)) { value = Unescape(text); return true; }
-                if (t == typeof(bool))
-                {
-                    bool b;
-                    if (!bool.TryParse(text.Trim(), out b)) return false;
-                    value = b; return true;
-                }
-                if (t.IsEnum)
-                {
-                    object e;
-                    if (!Enum.TryParse(t, text.Trim(), true, out e)) return false;
-                    value = e; return true;
-                }
-                value = Convert.ChangeType(text.Trim(), t, CultureInfo.InvariantCulture);
-                return true;
-            }
-            catch (Exception) { return false; }
-        }
-
-        private static string Escape(string s)
-        {
-            return s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
-        }
-
-        private static string Unescape(string s)
-        {
-            if (s.IndexOf('\\') < 0) return s;
-            var sb = new StringBuilder(s.Length);
-            for (int i = 0; i < s.Length; i++)
-            {
-                char c = s[i];
-                if (c != '\\' || i + 1 >= s.Length) { sb.Append(c); continue; }
-                char n = s[++i];
-                switch (n)
-                {
-                    case 'n': sb.Append('\n'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case 't': sb.Append('\t'); break;
-                    default: sb.Append(n); break;
-                }
-            }
-            return sb.ToString();
+            File.WriteAllText(_path, sb.ToString());
         }
     }
 }

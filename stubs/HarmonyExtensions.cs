@@ -7,16 +7,8 @@ namespace HarmonyLib
 {
     public static class HarmonyExtensions
     {
-        /// <summary>Applies every [HarmonyPatch] of one class.</summary>
-        public static void PatchAll(this Harmony harmony, Type type)
-        {
-            new PatchClassProcessor(harmony, type).Patch();
-        }
+        public static void PatchAll(this Harmony harmony, Type type) { new PatchClassProcessor(harmony, type).Patch(); }
 
-        /// <summary>Removes every patch this Harmony instance (its id) applied.</summary>
-        public static void UnpatchSelf(this Harmony harmony)
-        {
-            harmony.UnpatchAll(harmony.Id);
-        }
+        public static void UnpatchSelf(this Harmony harmony) { harmony.UnpatchAll(harmony.Id); }
     }
 }
