@@ -439,7 +439,7 @@ namespace Guilds
             var btn = go.GetComponent<Button>();
             btn.targetGraphic = bg;
             btn.navigation = new Navigation { mode = Navigation.Mode.None };
-            btn.onClick.AddListener(() => Application.OpenURL("https://community.example/discord"));
+            btn.onClick.AddListener(() => Application.OpenURL(Plugin.DiscordUrl));
 
             // The Discord mark, from the embedded resources.
             var icon = Img(go.transform, "Icon", 0f, 2f, 30f, 30f, Color.white);
