@@ -100,27 +100,29 @@ namespace Guilds.Tests
         {
             string world = GameFixture.NewWorld();
             Found("Iron Wolves", "IW");
-            GameFixture.Play("join Bob 5 5", "as Bob Guilds_Create \"s:Bob Guild\" s:BOB s:FF8C42 s:TrophyDeer i:1000",
-                "pin 10 20 !Copper", "spawn Wood 20");
-            var g = Guild("IW");
-            Guild("BOB").Relations[g.Id] = Relation.War;
-            g.Relations[Guild("BOB").Id] = Relation.War;
-            g.Xp = 1234; g.Upgrades["vault"] = 1; g.Coins = 77;
-            g.Vault.Add(new ItemRecord { Prefab = "Wood", Stack = 20 });
-            GuildServer.Unload();
+            // A second member, a second guild at war with the first, the vault, the treasury,
+            // activity, the banner and a shared pin, all as the players do them.
+            GameFixture.Play("join Cara 3 3", "key F9", "click MEMBERS", "fill 1 Cara", "click Invite", "as Cara Guilds_Respond l:1 b:true",
+                "join Bob 40 200", "as Bob Guilds_Create \"s:Bear Clan\" s:BOB s:FF8C42 s:TrophyDeer i:1000", "as Bob Guilds_Diplomacy l:1 i:5",
+                "spawn Wood 20", "click VAULT", "click My inventory", "click Wood", "fill 1 20", "click Store",
+                "spawn Coins 300", "click Treasury", "fill 1 300", "click Deposit", "key Escape",
+                "spawn Wood 20", "spawn LeatherScraps 8", "spawn DeerHide 4", "spawn Resin 4", "build Guilds_Banner 5 5",
+                "stat Fish 30", "wait 31", "pin 10 20 !Copper");
+            Guild before = Guild("IW");
+            Assert.True(before.HasBanner);
+            Assert.True(before.Xp > 0);
 
             GameFixture.NewWorld();
             Assert.Null(Guild("IW"));
             Host.OpenWorld(world);
-            var back = Guild("IW");
-            Assert.Equal("Iron Wolves", back.Name);
-            Assert.Equal("Ragnar", back.Leader.Name);
-            Assert.Equal(4, back.Ranks.Count);
-            Assert.Equal(77, back.Coins);
+            Guild back = Guild("IW");
+            Assert.Equal(new[] { "Ragnar", "Cara" }, back.Members.Select(m => m.Name));
+            Assert.Equal(before.Ranks.Select(r => r.Name + r.Perms), back.Ranks.Select(r => r.Name + r.Perms));
             Assert.Equal(20, back.Vault.Single().Stack);
-            Assert.Equal(LogKind.Created, back.Log[0].Kind);
-            Assert.Equal(1234, back.Xp);
-            Assert.Equal(1, back.Tier("vault"));
+            Assert.Equal(300, back.Coins);
+            Assert.Equal(before.Log.Select(e => e.Kind + e.Text), back.Log.Select(e => e.Kind + e.Text));
+            Assert.Equal((before.Xp, before.Stats["Fish"]), (back.Xp, back.Stats["Fish"]));
+            Assert.Equal((before.BannerId, before.BannerPos), (back.BannerId, back.BannerPos));
             Assert.Equal(Relation.War, back.RelationWith(Guild("BOB").Id));
             Assert.Equal("Copper", back.Pins.Single().Text);
             Assert.True(File.Exists(Path.Combine(GameFixture.ConfigDir, "Guilds", world + ".dat.bak")));
