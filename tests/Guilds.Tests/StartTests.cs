@@ -48,6 +48,9 @@ namespace Guilds.Tests
             Chat.s_focus = true;
             Assert.False(Open());
             Chat.s_focus = false;
+            global::Console.s_visible = true;
+            Assert.False(Open());
+            global::Console.s_visible = false;
             Minimap.s_open = true;
             Assert.False(Open());
             Minimap.s_open = false;
