@@ -243,9 +243,10 @@ public class Game : MonoBehaviour
 // The game's numbers (the plug-in sends them as ints).
 public enum PlayerStatType
 {
-    Deaths = 0, EnemyKills = 4, EnemyKillsLastHits = 5, ItemsPickedUp = 7, Crafts = 8, DistanceTraveled = 10,
-    DistanceSail = 13, Cookings = 14, ArmorCrafts = 15, WeaponCrafts = 16, ArrowsShot = 17, Tree = 18, Mines = 19,
-    Pickable = 20, Fish = 21, PiecesPlaced = 22, CreatureTamed = 23, FoodEaten = 24, BossKills = 85, BossLastHits = 86,
+    Deaths, EnemyKills, EnemyKillsLastHits, ItemsPickedUp, Crafts, DistanceTraveled, DistanceSail, Cookings, ArmorCrafts,
+    WeaponCrafts, ArrowsShot, Tree, Mines, Pickable, Fish, PiecesPlaced, CreatureTamed, FoodEaten, BossKills,
+    // GuildServer counts stat 86 without the activity multiplier: the boss's last hits.
+    BossLastHits = 86,
 }
 
 public class PlayerProfile
@@ -876,13 +877,16 @@ public static class Menu
     public static bool IsVisible() { return s_visible; }
 }
 
-// The text input dialog and the trader's store never open here.
 public static class TextInput
 {
-    public static bool IsVisible() { return false; }
+    public static bool s_visible; // host: the text input dialog is open
+
+    public static bool IsVisible() { return s_visible; }
 }
 
 public static class StoreGui
 {
-    public static bool IsVisible() { return false; }
+    public static bool s_visible; // host: the trader's store is open
+
+    public static bool IsVisible() { return s_visible; }
 }

@@ -196,7 +196,7 @@ namespace Jotunn.Managers
     {
         public static RenderManager Instance { get; } = new RenderManager();
 
-        public static readonly Quaternion IsometricRotation = Quaternion.Euler(23f, 51f, 25.8f);
+        public static readonly Quaternion IsometricRotation = Quaternion.Euler(30f, 45f, 0f);
 
         public class RenderRequest
         {
@@ -244,9 +244,9 @@ namespace Jotunn.Managers
             }
         }
 
-        public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
-        public Color ValheimBeige { get; } = new Color(0.85f, 0.8f, 0.7f, 1f);
-        public Color ValheimYellow { get; } = new Color(1f, 0.82f, 0.34f, 1f);
+        public Color ValheimOrange { get; } = new Color(1f, 0.6f, 0.2f, 1f);
+        public Color ValheimBeige { get; } = new Color(0.9f, 0.8f, 0.7f, 1f);
+        public Color ValheimYellow { get; } = new Color(1f, 0.8f, 0.3f, 1f);
         public ColorBlock ValheimScrollbarHandleColorBlock { get; }
 
         public Font AveriaSerif { get; } = new Font("AveriaSerifLibre-Regular");

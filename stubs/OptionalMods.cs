@@ -62,7 +62,7 @@ namespace VentureValheim.Progression
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetServerKey(long playerID, string key)
         {
-            Log.LogInfo("Server key " + key + " recorded for player " + playerID + ".");
+            Log.LogInfo("Server key " + key + " earned by player " + playerID + ".");
         }
 
         private void RPC_SetPrivateKey(long sender, string key)

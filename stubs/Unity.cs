@@ -14,9 +14,9 @@ using System.Reflection;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
-    public enum CompareFunction { Always = 8 }
-    public enum CullMode { Off = 0 }
-    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { Always }
+    public enum CullMode { Off }
+    public enum BlendMode { SrcAlpha, OneMinusSrcAlpha }
     public enum IndexFormat { UInt16, UInt32 }
     public enum ShaderPropertyType { Color, Float, Texture }
 }
@@ -39,7 +39,6 @@ namespace UnityEngine
         public static int Min(int a, int b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static int Max(int a, int b) { return a > b ? a : b; }
-        public static float Round(float f) { return (float)Math.Round(f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
         public static int FloorToInt(float f) { return (int)Math.Floor(f); }
         public static int RoundToInt(float f) { return (int)Math.Round(f); }
@@ -99,7 +98,6 @@ namespace UnityEngine
         public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
-        public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
         public static float Distance(Vector3 a, Vector3 b) { return (float)Math.Sqrt((a - b).sqrMagnitude); }
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { return a + (b - a) * Mathf.Clamp01(t); }
         public static Vector3 Min(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z)); }
@@ -232,7 +230,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
-        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -295,10 +292,6 @@ namespace UnityEngine
         public float height { get; set; }
         public Vector2 size { get { return new Vector2(width, height); } }
         public Vector2 center { get { return new Vector2(x + width / 2f, y + height / 2f); } }
-        public float xMin { get { return x; } }
-        public float yMin { get { return y; } }
-        public float xMax { get { return x + width; } }
-        public float yMax { get { return y + height; } }
     }
 
     public struct Bounds
@@ -364,7 +357,6 @@ namespace UnityEngine
             else if (obj is Component c) EngineCore.DestroyComponent(c);
             else obj.u_destroyed = true;
         }
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)EngineCore.Instantiate(original, null, false, null, Quaternion.identity); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -484,7 +476,6 @@ namespace UnityEngine
         public Transform transform { get { return u_gameObject != null ? u_gameObject.u_transform : null; } }
         public bool CompareTag(string tag) { return u_gameObject != null && u_gameObject.tag == tag; }
         public T GetComponent<T>() { return u_gameObject != null ? u_gameObject.GetComponent<T>() : default(T); }
-        public T[] GetComponents<T>() { return u_gameObject != null ? u_gameObject.GetComponents<T>() : new T[0]; }
         public T GetComponentInChildren<T>(bool includeInactive) { return u_gameObject != null ? u_gameObject.GetComponentInChildren<T>(includeInactive) : default(T); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return u_gameObject != null ? u_gameObject.GetComponentsInChildren<T>(includeInactive) : new T[0]; }
         public T GetComponentInParent<T>() { return u_gameObject != null ? u_gameObject.GetComponentInParent<T>() : default(T); }
@@ -909,7 +900,6 @@ namespace UnityEngine
         // InvokeRepeating calls, LateUpdate, and at the end the Destroys of the frame.
         public static void Step(float dt)
         {
-            Input.BeginFrame();
             Time.BeginFrame(dt);
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
             {
@@ -930,13 +920,6 @@ namespace UnityEngine
             foreach (Object o in due) Object.DestroyImmediate(o);
             s_Behaviours.RemoveAll(mb => mb.u_destroyed);
             s_Invokes.RemoveAll(e => e.Target.u_destroyed);
-        }
-
-        // frames of dt seconds until the given game time has passed
-        public static void Run(float seconds, float dt)
-        {
-            int frames = Math.Max(1, (int)Math.Round(seconds / dt));
-            for (int i = 0; i < frames; i++) Step(dt);
         }
 
         private static bool Running(MonoBehaviour mb) { return !mb.u_destroyed && mb.u_onEnabled; }
@@ -968,7 +951,7 @@ namespace UnityEngine
 
     // ---- Textures: sizes and pixels are real, PNG read and written ----
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24, RGBA32, ARGB32 }
     public enum RenderTextureFormat { ARGB32 }
     public enum FilterMode { Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
@@ -1422,23 +1405,11 @@ namespace UnityEngine
 
     // ---- UI-side engine types ----
 
-    public enum RenderMode { ScreenSpaceOverlay }
     public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight }
-    public enum FontStyle { Normal, Italic }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate }
 
-    public sealed class Canvas : Behaviour
-    {
-        public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public bool interactable { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
-    }
+    public sealed class Canvas : Behaviour { }
 
     public sealed class Font : Object
     {
@@ -1448,7 +1419,6 @@ namespace UnityEngine
     public class RectOffset
     {
         private int m_Left, m_Right, m_Top, m_Bottom;
-        public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { m_Left = left; m_Right = right; m_Top = top; m_Bottom = bottom; }
     }
 
@@ -1457,25 +1427,9 @@ namespace UnityEngine
     // the keys the game's input map and the plug-in name (ZInput parses the names)
     public enum KeyCode
     {
-        Tab = 9, Return = 13, Escape = 27, E = 101, M = 109, F5 = 286, F9 = 290,
-        RightShift = 303, LeftShift = 304, Mouse0 = 323, Mouse2 = 325
+        Tab, Return, Escape, E, M, F5, F9, RightShift, LeftShift, Mouse0, Mouse2
     }
 
-    public static class Input
-    {
-        private static readonly List<KeyCode> s_Queue = new List<KeyCode>();
-        private static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-
-        // host: the key is down during the next frame
-        public static void PressKey(KeyCode key) { s_Queue.Add(key); }
-
-        internal static void BeginFrame()
-        {
-            s_Down.Clear();
-            s_Down.UnionWith(s_Queue);
-            s_Queue.Clear();
-        }
-    }
 
     public static class PlayerPrefs
     {

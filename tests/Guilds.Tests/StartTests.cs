@@ -57,6 +57,12 @@ namespace Guilds.Tests
             Menu.s_visible = true;
             Assert.False(Open());
             Menu.s_visible = false;
+            TextInput.s_visible = true;
+            Assert.False(Open());
+            TextInput.s_visible = false;
+            StoreGui.s_visible = true;
+            Assert.False(Open());
+            StoreGui.s_visible = false;
             InventoryGui.s_visible = true;
             Assert.True(Open());
             Assert.False(InventoryGui.IsVisible());
