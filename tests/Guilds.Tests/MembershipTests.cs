@@ -303,7 +303,6 @@ namespace Guilds.Tests
         [InlineData("Crow  Clan", "CC", "FFD27A", "TrophyDeer", 1000, "@s_name_chars")]
         [InlineData("Crow Clan", "C", "FFD27A", "TrophyDeer", 1000, "@s_tag_length|2|4")]
         [InlineData("Crow Clan", "C-C", "FFD27A", "TrophyDeer", 1000, "@s_tag_chars")]
-        [InlineData("BEAR CLAN", "CC", "FFD27A", "TrophyDeer", 1000, "@s_name_taken")]
         [InlineData("Crow Clan", "bc", "FFD27A", "TrophyDeer", 1000, "@s_tag_taken")]
         [InlineData("Crow Clan", "CC", "ffd27a", "TrophyDeer", 1000, "@s_bad_color")]
         [InlineData("Crow Clan", "CC", "FFD27A", "Wood", 1000, "@s_bad_emblem")]

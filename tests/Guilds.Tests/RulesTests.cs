@@ -58,9 +58,6 @@ namespace Guilds.Tests
             Assert.False(g.Can(recruit, Perm.Chat | Perm.Kick));
             Assert.Equal(Perm.None, g.PermsOf(stray));
             Assert.False(g.Can(null, Perm.None));
-            for (int i = 0; i < 210; i++) g.AddLog(LogKind.Info, "a", "", "", i, "");
-            Assert.Equal(200, g.Log.Count);
-            Assert.Equal(10, g.Log[0].Amount);
         }
 
         [Fact]

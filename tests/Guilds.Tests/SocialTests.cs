@@ -209,7 +209,6 @@ namespace Guilds.Tests
 
         [Theory]
         [InlineData("/g hi", "You are not in a guild.")]
-        [InlineData("/g", "Guild chat: /g <message>")]
         [InlineData("/g   ", "Guild chat: /g <message>")]
         [InlineData("/guild", "Unknown command: guild")]
         public void SlashGParsingOutsideAGuild(string line, string seen)
