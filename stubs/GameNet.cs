@@ -647,7 +647,7 @@ public class ZNetScene : MonoBehaviour
         return m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject go) && go != null ? go : null;
     }
 
-    public bool IsAreaReady(Vector3 point) { return true; }
+    public bool IsAreaReady(Vector3 point) { return Heightmap.FindHeightmap(point) != null; }
 
     public GameObject FindInstance(ZDOID id)
     {

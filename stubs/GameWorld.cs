@@ -572,12 +572,16 @@ public class ZoneSystem : MonoBehaviour
         foreach (GameObject z in m_zones.Values) Destroy(z);
     }
 
+    // Zones load around the local player and around the network's reference point (where the
+    // game is about to put the player, e.g. a respawn point).
     private void Update()
     {
-        Vector3 p;
-        if (Player.m_localPlayer != null) p = Player.m_localPlayer.transform.position;
-        else if (ZNet.instance != null) p = ZNet.instance.GetReferencePosition();
-        else return;
+        if (Player.m_localPlayer != null) Load(Player.m_localPlayer.transform.position);
+        if (ZNet.instance != null) Load(ZNet.instance.GetReferencePosition());
+    }
+
+    private void Load(Vector3 p)
+    {
         int cx = Mathf.FloorToInt((p.x + ZoneSize * 0.5f) / ZoneSize);
         int cz = Mathf.FloorToInt((p.z + ZoneSize * 0.5f) / ZoneSize);
         for (int z = cz - ActiveArea; z <= cz + ActiveArea; z++)
