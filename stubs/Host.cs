@@ -206,6 +206,7 @@ public static class Host
                 case "part": Part(a[1]); break;
                 case "as": As(a[1], a[2], a.Skip(3).ToList()); break;
                 case "world": OpenWorld(a[1]); break;
+                case "open": case "close": Open(a[1], a[0] == "open"); break;
                 default: Say("Unknown action: " + a[0]); break;
             }
         }
@@ -252,6 +253,22 @@ public static class Host
         GameObject hover = me.GetHoverObject();
         Hoverable h = hover != null ? hover.GetComponents<MonoBehaviour>().OfType<Hoverable>().FirstOrDefault() : null;
         if (h != null) Say("[Hover] " + Localization.instance.Localize(h.GetHoverText()));
+    }
+
+    /// <summary>The player opens or closes one of the game's own screens.</summary>
+    static void Open(string screen, bool open)
+    {
+        switch (screen)
+        {
+            case "chat": Chat.s_focus = open; break;
+            case "console": global::Console.s_visible = open; break;
+            case "map": Minimap.s_open = open; break;
+            case "menu": Menu.s_visible = open; break;
+            case "inventory": InventoryGui.s_visible = open; break;
+            case "text": TextInput.s_visible = open; break;
+            case "store": StoreGui.s_visible = open; break;
+            default: Say("No such screen: " + screen); break;
+        }
     }
 
     static IEnumerable<Piece> Hammer()
@@ -453,6 +470,9 @@ public static class Host
                 Localization.instance.AddWord(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name,
                     System.Text.RegularExpressions.Regex.Replace(item.name, "(?<=[a-z])(?=[A-Z])", " "));
             Localization.instance.AddWord("KEY_Use", "E");
+            Localization.instance.AddWord("KEY_AltPlace", "Shift");
+            Localization.instance.AddWord("item_stack", "Stack");
+            Localization.instance.AddWord("item_weight", "Weight");
             Localization.instance.AddWord("msg_added", "Added");
 
             GameObject tableGo = new GameObject("_HammerPieceTable");

@@ -45,25 +45,13 @@ namespace Guilds.Tests
             GameFixture.Play("key F9");
             Assert.Equal("", GameFixture.Play("key Escape", "show"));
 
-            Chat.s_focus = true;
-            Assert.False(Open());
-            Chat.s_focus = false;
-            global::Console.s_visible = true;
-            Assert.False(Open());
-            global::Console.s_visible = false;
-            Minimap.s_open = true;
-            Assert.False(Open());
-            Minimap.s_open = false;
-            Menu.s_visible = true;
-            Assert.False(Open());
-            Menu.s_visible = false;
-            TextInput.s_visible = true;
-            Assert.False(Open());
-            TextInput.s_visible = false;
-            StoreGui.s_visible = true;
-            Assert.False(Open());
-            StoreGui.s_visible = false;
-            InventoryGui.s_visible = true;
+            foreach (string screen in new[] { "chat", "console", "map", "menu", "text", "store" })
+            {
+                GameFixture.Play("open " + screen);
+                Assert.False(Open());
+                GameFixture.Play("close " + screen);
+            }
+            GameFixture.Play("open inventory");
             Assert.True(Open());
             Assert.False(InventoryGui.IsVisible());
 
