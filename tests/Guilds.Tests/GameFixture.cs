@@ -36,6 +36,25 @@ namespace Guilds.Tests
             return Capture(() => { foreach (string l in lines) Host.Do(l); });
         }
 
+        /// <summary>Starts the game anew as its own process (the example) in a folder, with the given
+        /// input lines, and returns what it printed.</summary>
+        public static string Start(string dir, string input, params string[] args)
+        {
+            string dll = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "example", "bin",
+                new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Example.dll");
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.ArgumentList.Add(dll);
+            foreach (string a in args) psi.ArgumentList.Add(a);
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                p.StandardInput.Write(input);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
         public static string Capture(Action a)
         {
             TextWriter old = System.Console.Out;

@@ -178,21 +178,16 @@ namespace Guilds.Tests
             Assert.Contains("Guild building palisade: cost RoundLog:8,Wood:1, pieces 2", GameFixture.Boot);
             Assert.Equal(new[] { "spawn RoundLog 8", "spawn Wood 1" }, Cost("Guilds_B_palisade"));
 
-            // CostOverride replaces the sum; entries that are no item or no amount are left out.
-            BuildingDef pal = Buildings.Find("palisade");
-            MethodInfo costs = typeof(Buildings).GetMethod("Costs", BindingFlags.NonPublic | BindingFlags.Static);
-            string text = pal.CostText;
-            Piece.Requirement[] over = null;
-            With(() => over = (Piece.Requirement[])costs.Invoke(null, new object[] { pal, null }), (pal.CostOverride, "Stone:5,Nothing:2,Wood:x,Coins:12"));
-            pal.CostText = text;
-            Assert.Equal(new[] { "Coins 12", "Stone 5" }, over.Select(r => r.m_resItem.name + " " + r.m_amount));
-
-            // RenderPreviews: four PNG renders of a building in config/Guilds/previews.
-            MethodInfo save = typeof(Buildings).GetMethod("SavePreviews", BindingFlags.NonPublic | BindingFlags.Static);
-            With(() => save.Invoke(null, new object[] { PieceManager.Instance.GetPiece("Guilds_B_well"), "well" }), (Plugin.RenderPreviews, true));
+            // After a restart with CostOverride and RenderPreviews set: the override replaces the sum
+            // (entries that are no item or no amount are left out), and each building has four PNG renders.
+            string dir = Path.Combine(GameFixture.Root, "restart");
+            Directory.CreateDirectory(Path.Combine(dir, "config"));
+            File.WriteAllText(Path.Combine(dir, "config", Plugin.PluginGUID + ".cfg"),
+                "[8 - Buildings]\npalisade.CostOverride = Stone:5,Nothing:2,Wood:x,Coins:12\n[9 - Debug]\nRenderPreviews = true\n");
+            Assert.Contains("Guild building palisade: cost Stone:5,Coins:12, pieces 2", GameFixture.Start(dir, "", "--server"));
             for (int i = 0; i < 4; i++)
             {
-                byte[] png = File.ReadAllBytes(Path.Combine(GameFixture.ConfigDir, "Guilds", "previews", "well_" + i + ".png"));
+                byte[] png = File.ReadAllBytes(Path.Combine(dir, "config", "Guilds", "previews", "well_" + i + ".png"));
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
                 Assert.Equal(768, (png[18] << 8) | png[19]);
             }
