@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using HarmonyLib;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +65,22 @@ namespace Guilds.Tests
             finally { System.Console.SetOut(old); }
             return w.ToString();
         }
+    }
+
+    /// <summary>Real time passes: the UTC clock the server reads runs this many hours ahead until
+    /// disposed (a test-only patch of DateTime.UtcNow; the project's code is built unoptimised
+    /// here, so no caller inlines the clock past the patch).</summary>
+    public sealed class Later : IDisposable
+    {
+        static TimeSpan _by;
+        readonly Harmony _h = new Harmony("guilds.tests.clock");
+        public Later(double hours)
+        {
+            _by = TimeSpan.FromHours(hours);
+            _h.Patch(AccessTools.PropertyGetter(typeof(DateTime), nameof(DateTime.UtcNow)), postfix: new HarmonyMethod(typeof(Later), nameof(Shift)));
+        }
+        static void Shift(ref DateTime __result) { __result += _by; }
+        public void Dispose() { _h.UnpatchAll(_h.Id); _by = TimeSpan.Zero; }
     }
 
     [CollectionDefinition("game")]

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
-using HarmonyLib;
 using Xunit;
 
 namespace Guilds.Tests
@@ -36,22 +35,6 @@ namespace Guilds.Tests
             T was = entry.Value;
             entry.Value = value;
             try { a(); } finally { entry.Value = was; }
-        }
-
-        /// <summary>Real time passes: the UTC clock the server reads runs this many hours ahead until
-        /// disposed (a test-only patch of DateTime.UtcNow; the project's code is built unoptimised
-        /// here, so no caller inlines the clock past the patch).</summary>
-        sealed class Later : IDisposable
-        {
-            static TimeSpan _by;
-            readonly Harmony _h = new Harmony("guilds.tests.clock");
-            public Later(double hours)
-            {
-                _by = TimeSpan.FromHours(hours);
-                _h.Patch(AccessTools.PropertyGetter(typeof(DateTime), nameof(DateTime.UtcNow)), postfix: new HarmonyMethod(typeof(Later), nameof(Shift)));
-            }
-            static void Shift(ref DateTime __result) { __result += _by; }
-            public void Dispose() { _h.UnpatchAll(_h.Id); _by = TimeSpan.Zero; }
         }
 
         // ------------------------------------------------------------------ one test per job

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
@@ -297,10 +296,8 @@ namespace Guilds.Tests
             Assert.Contains("Your guild already has a banner (at 10, 10).", grace);
             Assert.DoesNotContain("banner was destroyed", grace);
 
-            // Three minutes later (the banner placed that long ago) the next pass notices the loss.
-            var guilds = (List<Guild>)typeof(GuildServer).GetField("Guilds", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            guilds[0].BannerTicks -= TimeSpan.FromMinutes(3).Ticks;
-            Assert.Contains("The guild banner was destroyed! The territory is lost", P("wait 6"));
+            // Three minutes later the next pass notices the loss.
+            using (new Later(0.05)) Assert.Contains("The guild banner was destroyed! The territory is lost", P("wait 6"));
             Assert.Contains("[WOLF] (0) | BANNER LOST", Log(w));
 
             // Bob's game raises banners for the guild: it marks them itself (as the placer's game does)
