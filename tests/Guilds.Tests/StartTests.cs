@@ -65,10 +65,15 @@ namespace Guilds.Tests
             field.DeactivateInputField();
             GameFixture.Play("key Escape");
 
-            GameFixture.Play("die");
             Player.m_localPlayer.Die();
             Assert.False(Open());
             GameFixture.Play("wait 3");
+
+            // Without a local player (the world closes) the window closes.
+            GameFixture.Play("key F9");
+            Assert.True(GuildUI.IsOpen);
+            GameFixture.NewWorld();
+            Assert.False(GuildUI.IsOpen);
         }
 
         static bool Open()
