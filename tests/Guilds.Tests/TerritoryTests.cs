@@ -240,6 +240,23 @@ namespace Guilds.Tests
         }
 
         [Fact]
+        public void GateDoorsOpenForMembersOnly()
+        {
+            GameFixture.NewWorld();
+            Found();
+            Build("Guilds_Banner", 10, 10, "wait 3");
+            Build("Guilds_B_gate", -10, 0, "wait 3");
+            // Ragnar hands the guild to Bob, who kicks him: the gate no longer opens for him (no barrier
+            // keeps him out here).
+            With(() =>
+            {
+                P("join Bob 5 5", "key F9", "click MEMBERS", "fill 1 Bob", "click Invite", "as Bob Guilds_Respond l:1 b:true", "key Escape",
+                    "console guildadmin leader WOLF Bob", "as Bob Guilds_Kick l:" + Host.PlayerId, "wait 1");
+                Assert.Contains("[Center] Only members of [WOLF] Wolves can open this gate.", P("goto -8.5 0.5", "key E"));
+            }, (Plugin.TerritoryBarrier, false));
+        }
+
+        [Fact]
         public void Job31_RespawnAtBarracksOrBanner()
         {
             GameFixture.NewWorld();
