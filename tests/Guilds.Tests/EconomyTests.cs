@@ -44,19 +44,6 @@ namespace Guilds.Tests
         /// <summary>The window afresh (the player closes and reopens it).</summary>
         static string Reopen(string tab) { return P("key Escape", "key F9", "click " + tab, "show"); }
 
-        /// <summary>Sets server settings for the length of an action, then puts them back.</summary>
-        static void With(Action a, params (ConfigEntryBase entry, object value)[] set)
-        {
-            var old = new List<object>();
-            foreach (var s in set) { old.Add(s.entry.BoxedValue); s.entry.BoxedValue = s.value; }
-            try { a(); }
-            finally
-            {
-                for (int i = 0; i < set.Length; i++) set[i].entry.BoxedValue = old[i];
-                P("key Escape");
-            }
-        }
-
         static double Num(string text, string pattern)
         {
             return double.Parse(Regex.Match(text, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
@@ -194,7 +181,7 @@ namespace Guilds.Tests
             var specs = new List<(ConfigEntryBase, object)>();
             foreach (string id in new[] { "territory", "vault", "members", "comfort", "monsterward", "resilience", "production", "growth", "respawn" })
                 specs.Add((Progress.FindUpgrade(id).Spec, id == "territory" || id == "vault" || id == "members" ? "P0" : "C0"));
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found(1000);
                 Banner();
@@ -232,7 +219,7 @@ namespace Guilds.Tests
         [Fact]
         public void SharedProgressionHandsKeysToEligibleMembers()
         {
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found();
                 Joins("Bjorn", 1);
@@ -246,7 +233,7 @@ namespace Guilds.Tests
                 Assert.Contains("-> Kari: VV_SetPrivateKey \"defeated_eikthyr\"", P("wait 62"));
             }, (Plugin.SharedProgression, true), (Plugin.SharedProgressionMinHours, 0));
             // Inside the grace time a joiner gets nothing.
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found();
                 Joins("Bjorn", 1);
@@ -279,7 +266,7 @@ namespace Guilds.Tests
         [Fact]
         public void SlotCapsAreKeptPerCategoryAndBlockedItemsStayOut()
         {
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found();
                 P("spawn Wood 50", "spawn SwordIron 2", "spawn DragonEgg");
@@ -326,13 +313,13 @@ namespace Guilds.Tests
             // Donations: at least the rate, not more than the treasury, and not at all when off.
             Assert.Contains("\"@s_donation_min|10\"", P("as Bjorn Guilds_Donate i:9"));
             Assert.Contains("\"@s_guild_poor|400\"", P("as Bjorn Guilds_Donate i:500"));
-            With(() => Assert.Contains("\"@s_donations_off\"", P("as Bjorn Guilds_Donate i:50")), (Plugin.DonationCoinsPerXp, 0));
+            GameFixture.With(() => Assert.Contains("\"@s_donations_off\"", P("as Bjorn Guilds_Donate i:50")), (Plugin.DonationCoinsPerXp, 0));
         }
 
         [Fact]
         public void StatsAreCappedPerReportAndWeighedPerUnit()
         {
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found(1000, "stat Tree 100");           // not counted: no guild yet
                 P("wait 31");
@@ -383,7 +370,7 @@ namespace Guilds.Tests
             Assert.Contains("\"s_upgraded\"", U("Bjorn", "vault"));
             Assert.Contains("\"@s_upgrade_points|1\"", U("Bjorn", "territory"));
             // Anywhere, when the server allows it.
-            With(() =>
+            GameFixture.With(() =>
             {
                 Assert.Contains("\"s_upgraded\"", U("Kari", "members"));
                 Assert.Contains("\"@s_upgrade_max\"", U("Bjorn", "members"));

@@ -37,6 +37,15 @@ namespace Guilds.Tests
             return Capture(() => { foreach (string l in lines) Host.Do(l); });
         }
 
+        /// <summary>Runs an action with these settings, then puts them back.</summary>
+        public static void With(Action a, params (BepInEx.Configuration.ConfigEntryBase entry, object value)[] set)
+        {
+            object[] old = new object[set.Length];
+            for (int i = 0; i < set.Length; i++) { old[i] = set[i].entry.BoxedValue; set[i].entry.BoxedValue = set[i].value; }
+            try { a(); }
+            finally { for (int i = 0; i < set.Length; i++) set[i].entry.BoxedValue = old[i]; }
+        }
+
         /// <summary>Starts the game anew as its own process (the example) in a folder, with the given
         /// input lines, and returns what it printed.</summary>
         public static string Start(string dir, string input, params string[] args)

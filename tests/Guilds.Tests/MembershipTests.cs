@@ -30,13 +30,6 @@ namespace Guilds.Tests
                 "as Bob Guilds_Respond l:1 b:true", "as Cara Guilds_Respond l:2 b:true");
         }
 
-        static void With<T>(ConfigEntry<T> entry, T value, Action a)
-        {
-            T was = entry.Value;
-            entry.Value = value;
-            try { a(); } finally { entry.Value = was; }
-        }
-
         // ------------------------------------------------------------------ one test per job
 
         [Fact]
@@ -68,8 +61,8 @@ namespace Guilds.Tests
             Assert.Contains("Your application was accepted — welcome to Bear Clan!", Play("as Bob Guilds_Respond l:1 b:true", "show"));
             // Joining one guild withdrew the application to the other.
             Assert.Contains(Res("Cara", false, "s_invite_gone"), Play("as Cara Guilds_Respond l:2 b:true"));
-            With(Plugin.MaxMembers, 2, () => Assert.Contains(Res("Dan", false, "s_raw", "1 \"@s_guild_full|2\""), Play("as Dan Guilds_Apply l:1")));
-            With(Plugin.AllowApplications, false, () => Assert.Contains(Res("Dan", false, "s_raw", "1 \"@s_applications_off\""), Play("as Dan Guilds_Apply l:1")));
+            GameFixture.With(() => Assert.Contains(Res("Dan", false, "s_raw", "1 \"@s_guild_full|2\""), Play("as Dan Guilds_Apply l:1")), (Plugin.MaxMembers, 2));
+            GameFixture.With(() => Assert.Contains(Res("Dan", false, "s_raw", "1 \"@s_applications_off\""), Play("as Dan Guilds_Apply l:1")), (Plugin.AllowApplications, false));
             // A recruit sees Dan's application but may not answer it; the leader declines it.
             o = Play("as Dan Guilds_Apply l:1", "click MEMBERS", "click Dan", "show");
             Assert.Contains("[(Accept)]", o);

@@ -58,15 +58,6 @@ namespace Guilds.Tests
             return UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Count(p => p != null && Utils.GetPrefabName(p.gameObject) == prefab);
         }
 
-        /// <summary>Sets settings for the length of an action, then puts them back.</summary>
-        static void With(Action a, params (ConfigEntryBase entry, object value)[] set)
-        {
-            object[] old = set.Select(s => s.entry.BoxedValue).ToArray();
-            foreach (var s in set) s.entry.BoxedValue = s.value;
-            try { a(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].entry.BoxedValue = old[i]; }
-        }
-
         // ------------------------------------------------------------------ one test per job
 
         [Fact]
@@ -233,7 +224,7 @@ namespace Guilds.Tests
             Assert.EndsWith("Close\n", P("goto -8.5 0.5", "key E", "goto -8.5 0.5"));
             Build("Guilds_B_longhouse", -10, 30, "wait 3");
             int comfort = int.Parse(P("goto -14 30", "rest").Trim().Split(' ').Last());
-            With(() => Assert.Contains("comfort: " + (comfort + 3), P("rest")), (Plugin.LonghouseComfort, 5));
+            GameFixture.With(() => Assert.Contains("comfort: " + (comfort + 3), P("rest")), (Plugin.LonghouseComfort, 5));
             Build("Guilds_B_barracks", 30, 30, "wait 3");
             Assert.Contains("You will respawn at these barracks.", P("goto 30 30", "key E"));
             Assert.Contains("You will respawn at your bed again.", P("key E"));
@@ -248,7 +239,7 @@ namespace Guilds.Tests
             Build("Guilds_B_gate", -10, 0, "wait 3");
             // Ragnar hands the guild to Bob, who kicks him: the gate no longer opens for him (no barrier
             // keeps him out here).
-            With(() =>
+            GameFixture.With(() =>
             {
                 P("join Bob 5 5", "key F9", "click MEMBERS", "fill 1 Bob", "click Invite", "as Bob Guilds_Respond l:1 b:true", "key Escape",
                     "console guildadmin leader WOLF Bob", "as Bob Guilds_Kick l:" + Host.PlayerId, "wait 1");
@@ -260,7 +251,7 @@ namespace Guilds.Tests
         public void Job31_RespawnAtBarracksOrBanner()
         {
             GameFixture.NewWorld();
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found();
                 Build("Guilds_Banner", 10, 10, "wait 3");
@@ -289,7 +280,7 @@ namespace Guilds.Tests
             Assert.Contains("Too close to the territory of [BEAR] Bears.", Build("Guilds_Banner", 111, 10));
             // The server checks again with its own setting: the piece goes and its cost comes back.
             string rejected = "";
-            With(() => rejected = P("build Guilds_Banner 110 10", "wait 1"), (Plugin.TerritoryGap, 30));
+            GameFixture.With(() => rejected = P("build Guilds_Banner 110 10", "wait 1"), (Plugin.TerritoryGap, 30));
             Assert.Contains("[Center] Removed: Too close to the territory of [BEAR] Bears.", rejected);
             Assert.Equal(0, Count("Guilds_Banner"));
             Assert.Contains("Added Wood x20", P("goto 110 10"));
@@ -341,7 +332,7 @@ namespace Guilds.Tests
         public void BuildingLimitsFollowTheLevel()
         {
             GameFixture.NewWorld();
-            With(() =>
+            GameFixture.With(() =>
             {
                 Found();
                 Build("Guilds_Banner", 10, 10, "wait 3");
@@ -401,7 +392,7 @@ namespace Guilds.Tests
             P("as Bob Guilds_Diplomacy l:2 i:0", "key F9", "click DIPLOMACY", "click Alliance offer", "click Accept alliance", "key Escape");
             Assert.Contains("Territory of the guild <color=#5DA9FF>[BEAR] Bears</color>", P("goto 20 10", "wait 1"));
             Assert.Equal(20f, Me().x, 2);
-            With(() =>
+            GameFixture.With(() =>
             {
                 Assert.Contains("is closed to outsiders", P("goto 100 10", "key F9", "key Escape", "goto 20 10", "wait 1"));
                 Assert.NotEqual(20f, Me().x, 2);
