@@ -31,6 +31,12 @@ namespace Guilds.Tests
             return name;
         }
 
+        /// <summary>Ragnar founds a guild in the window, paying the founding cost in carried coins.</summary>
+        public static string Found(string name, string tag)
+        {
+            return Play("spawn Coins 1000", "key F9", "click FOUND", "fill 1 " + name, "fill 2 " + tag, "click Found the guild", "key Escape");
+        }
+
         /// <summary>Does the player's actions, one line each, and returns what the player saw.</summary>
         public static string Play(params string[] lines)
         {

@@ -12,7 +12,7 @@ namespace Guilds.Tests
         /// <summary>Ragnar founds [WLF] Wolves (guild 1 of a fresh world).</summary>
         static void FoundWolves()
         {
-            P("spawn Coins 1000", "key F9", "click FOUND", "fill 1 Wolves", "fill 2 WLF", "click Found the guild", "key Escape");
+            GameFixture.Found("Wolves", "WLF");
         }
 
         /// <summary>Bob comes online at X Z and joins Ragnar's guild by the invitation with this id (a Recruit).</summary>

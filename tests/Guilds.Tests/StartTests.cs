@@ -15,10 +15,6 @@ namespace Guilds.Tests
             return HarmonyLib.Traverse.Create(typeof(GuildServer)).Field("Guilds").GetValue<System.Collections.Generic.List<Guild>>().Find(g => g.Tag == tag);
         }
 
-        internal static string Found(string name, string tag)
-        {
-            return GameFixture.Play("spawn Coins 1000", "key F9", "click FOUND", "fill 1 " + name, "fill 2 " + tag, "click Found the guild", "key Escape");
-        }
 
         [Fact]
         public void LoadWritesConfigAndRegistersPiecesAndCommand()
@@ -101,7 +97,7 @@ namespace Guilds.Tests
         public void GuildComesBackWholeAfterTheWorldIsReopened()
         {
             string world = GameFixture.NewWorld();
-            Found("Iron Wolves", "IW");
+            GameFixture.Found("Iron Wolves", "IW");
             // A second member, a second guild at war with the first, the vault, the treasury,
             // activity, the banner and a shared pin, all as the players do them.
             GameFixture.Play("join Cara 3 3", "key F9", "click MEMBERS", "fill 1 Cara", "click Invite", "as Cara Guilds_Respond l:1 b:true",
@@ -134,7 +130,7 @@ namespace Guilds.Tests
         public void AnotherWorldShowsOnlyItsOwnGuildsAndSpawnBringsTheBar()
         {
             string first = GameFixture.NewWorld();
-            Found("Iron Wolves", "IW");
+            GameFixture.Found("Iron Wolves", "IW");
             GameFixture.NewWorld();
             Assert.True(File.Exists(Path.Combine(GameFixture.ConfigDir, "Guilds", first + ".dat")));
             Assert.Contains("There are no guilds yet.", GameFixture.Play("key F9", "show", "key Escape"));

@@ -21,7 +21,7 @@ namespace Guilds.Tests
         /// <summary>Ragnar founds [WOLF] Wolves (guild id 1 in a new world unless another came first).</summary>
         static string Found(string tag = "WOLF")
         {
-            return P("spawn Coins 1000", "key F9", "click FOUND", "fill 1 Wolves", "fill 2 " + tag, "click Found the guild", "key Escape");
+            return GameFixture.Found("Wolves", tag);
         }
 
         /// <summary>The items a hammer piece costs, spawned into the inventory.</summary>
