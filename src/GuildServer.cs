@@ -853,6 +853,7 @@ namespace Guilds
             Audit(name, pid, "JOIN " + member.Name + " (" + member.Pid + ") -> [" + g.Tag + "] via "
                 + (inv.IsApplication ? "application accepted by " + name : "invitation from " + inv.ActorName));
             BroadcastRoster();
+            SendPins(g, peer);
             GuildSystem(g, Perm.None, "g_joined", member.Name);
             if (isTarget) Result(sender, true, "s_joined", g.Name);
             else { Result(sender, true, "s_accepted", member.Name); Notify(member.Pid, true, "s_application_accepted", g.Name); }

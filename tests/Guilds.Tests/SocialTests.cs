@@ -75,16 +75,24 @@ namespace Guilds.Tests
         {
             GameFixture.NewWorld();
             FoundWolves();
-            BobJoinsWolves();
-            string added = P("pin 20 30 !Copper here", "map");
-            Assert.Contains("-> Bob: Guilds_Pins {\"WLF\" 1 1 20 30 0 \"Copper here\" \"Ragnar\"}", added);
+            string added = P("pin 20 30 !Copper here", "pin 40 50 !Tin", "map");
             Assert.Contains("map: Icon0 \"[WLF] Copper here\" at 20 30", added);
             Assert.DoesNotContain("!Copper", added);
             Assert.Contains("map: Icon0 \"plain\"", P("pin 6 6 plain", "map"));
+            // a joiner gets the guild's pins at once
+            Assert.Contains("-> Bob: Guilds_Pins {\"WLF\" 2 1 20 30 0 \"Copper here\" \"Ragnar\" 2 40 50 0 \"Tin\" \"Ragnar\"}", BobJoinsWolves());
 
             string removed = P("unpin [WLF] Copper here", "map");
-            Assert.Contains("-> Bob: Guilds_Pins {\"WLF\" 0}", removed);
+            Assert.Contains("-> Bob: Guilds_Pins {\"WLF\" 1 2 40 50 0 \"Tin\" \"Ragnar\"}", removed);
             Assert.DoesNotContain("Copper", removed);
+
+            GameFixture.NewWorld();
+            BobFoundsBears();
+            P("as Bob Guilds_AddPin f:20 f:30 i:0 s:Copper", "as Bob Guilds_AddPin f:40 f:50 i:0 s:Tin");
+            RagnarJoinsBears();
+            string map = P("map");
+            Assert.Contains("map: Icon0 \"[BRS] Copper\" at 20 30", map);
+            Assert.Contains("map: Icon0 \"[BRS] Tin\" at 40 50", map);
         }
 
         [Fact]
