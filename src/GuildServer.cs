@@ -99,7 +99,7 @@ namespace Guilds
                 }
             }
             // Once the pass has seen the building itself, the pending reservation is obsolete.
-            PendingBuildings.RemoveAll(p => p.Ticks < WorldScan.PassStartedTicks);
+            if (PendingBuildings.RemoveAll(p => p.Ticks < WorldScan.PassStartedTicks) > 0) _countsSignature = null;
             var sig = new StringBuilder();
             foreach (var kv in BuildingCounts)
                 foreach (var kv2 in kv.Value) sig.Append(kv.Key).Append(kv2.Key).Append(kv2.Value).Append(';');

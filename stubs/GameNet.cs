@@ -1,7 +1,8 @@
 // Stand-in for the game's (Valheim's) networking and data classes, global namespace:
 // ZNet (the world session: this peer, its remote peers, the admin list), ZNetPeer, ZRoutedRpc,
 // ZPackage (real binary serialisation), ZDO / ZDOID / ZDOMan (the world's network objects, kept by
-// id and by sector), ZDOVars, ZNetView / ZNetScene (GameObjects bound to ZDOs), UserInfo,
+// id and by sector), ZDOVars, ZNetView / ZNetScene (GameObjects bound to ZDOs, and the world's
+// save: its objects with their ZDOs, written when the world closes and brought back), UserInfo,
 // PlatformUserID, Localization, StringExtensionMethods, Utils and ZInput.
 // This peer is always the server: a host-mode world (one local player) or a dedicated server.
 // Remote players are peers the host adds; what is sent to them is printed, not delivered.
@@ -270,10 +271,50 @@ public class ZDO
     public float GetFloat(string name, float defaultValue = 0f) { return Get(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return GetInt(name, defaultValue ? 1 : 0) != 0; }
     public string GetString(string name, string defaultValue = "") { return Get(name.GetStableHashCode(), defaultValue); }
+
+    /// <summary>The world's save of this ZDO: id, prefab, owner, position, the object's rotation and the values.</summary>
+    internal void Save(BinaryWriter w, Quaternion rotation)
+    {
+        w.Write(m_uid.UserID); w.Write(m_uid.ID); w.Write(m_prefab); w.Write(m_owner);
+        w.Write(m_position.x); w.Write(m_position.y); w.Write(m_position.z);
+        w.Write(rotation.x); w.Write(rotation.y); w.Write(rotation.z); w.Write(rotation.w);
+        w.Write(m_values.Count);
+        foreach (KeyValuePair<int, object> kv in m_values)
+        {
+            w.Write(kv.Key);
+            switch (kv.Value)
+            {
+                case int i: w.Write('i'); w.Write(i); break;
+                case long l: w.Write('l'); w.Write(l); break;
+                case float f: w.Write('f'); w.Write(f); break;
+                default: w.Write('s'); w.Write((string)kv.Value); break;
+            }
+        }
+    }
+
+    /// <summary>A saved ZDO back in the world under its own id; later ids of this peer follow it.</summary>
+    internal static ZDO Load(BinaryReader r, out Quaternion rotation)
+    {
+        ZDOID uid = new ZDOID(r.ReadInt64(), r.ReadUInt32());
+        int prefab = r.ReadInt32();
+        long owner = r.ReadInt64();
+        Vector3 pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        rotation = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(uid, pos, prefab);
+        zdo.m_owner = owner;
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            int key = r.ReadInt32();
+            char type = r.ReadChar();
+            zdo.m_values[key] = type == 'i' ? r.ReadInt32() : type == 'l' ? r.ReadInt64() : type == 'f' ? r.ReadSingle() : (object)r.ReadString();
+        }
+        ZDOMan.Follow(uid);
+        return zdo;
+    }
 }
 
-/// <summary>Keeps the world's ZDOs by id and by sector (64 m squares on a grid of 80 x 80 around
-/// the origin; ZDOs beyond it are kept by id only).</summary>
+/// <summary>Keeps the world's ZDOs by id and by sector (64 m squares on a grid around the origin
+/// that covers the whole world, 10 km in radius; ZDOs beyond it are kept by id only).</summary>
 public class ZDOMan
 {
     public static ZDOMan instance;
@@ -281,7 +322,7 @@ public class ZDOMan
     private static uint s_nextUid = 1u;  // ids never repeat within a run, across worlds
 
     private const float SectorSize = 64f;
-    private const int SectorWidth = 80;
+    private const int SectorWidth = 314;
 
     private readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[SectorWidth * SectorWidth];
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -306,6 +347,17 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null; }
+
+    /// <summary>New ids of this peer come after a loaded one.</summary>
+    internal static void Follow(ZDOID id) { if (id.UserID == s_sessionID && id.ID >= s_nextUid) s_nextUid = id.ID + 1; }
+
+    /// <summary>A ZDO of the prefab at the point that no object is bound to (one loaded with the world), or null.</summary>
+    internal ZDO FindUnbound(int prefab, Vector3 pos)
+    {
+        foreach (ZDO z in m_objectsByID.Values)
+            if (z.m_prefab == prefab && (z.GetPosition() - pos).sqrMagnitude < 0.01f && !ZNetScene.s_instances.ContainsKey(z)) return z;
+        return null;
+    }
 
     public void DestroyZDO(ZDO zdo)
     {
@@ -578,6 +630,9 @@ public class ZNet : MonoBehaviour
 /// peer owns the object, otherwise printed for the owning peer.</summary>
 public class ZNetView : MonoBehaviour
 {
+    /// <summary>Set while an object is made for a ZDO that already exists: its next Awake binds to it.</summary>
+    internal static ZDO s_loadedZDO;
+
     private ZDO m_zdo;
     private Dictionary<string, ZRpcHandler> m_functions = new Dictionary<string, ZRpcHandler>();
 
@@ -587,7 +642,8 @@ public class ZNetView : MonoBehaviour
         m_zdo = null;
         m_functions = new Dictionary<string, ZRpcHandler>();
         if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = s_loadedZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        s_loadedZDO = null;
         ZNetScene.s_instances[m_zdo] = this;
     }
 
@@ -662,6 +718,37 @@ public class ZNetScene : MonoBehaviour
         ZNetView nv = go.GetComponent<ZNetView>();
         if (nv != null) nv.Unbind();
         UnityEngine.Object.Destroy(go);
+    }
+
+    /// <summary>The world's save: each object made from a prefab of the scene and each zone's terrain
+    /// changes, as their ZDOs with the object's rotation.</summary>
+    internal void SaveWorld(string path)
+    {
+        List<ZNetView> keep = new List<ZNetView>();
+        foreach (ZNetView nv in s_instances.Values)
+            if (nv != null && (m_namedPrefabs.ContainsKey(nv.GetZDO().GetPrefab()) || nv.GetComponent<TerrainComp>() != null)) keep.Add(nv);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write(keep.Count);
+            foreach (ZNetView nv in keep) nv.GetZDO().Save(w, nv.transform.rotation);
+        }
+    }
+
+    /// <summary>The saved world comes back: each ZDO under its own id, with its object made from its
+    /// prefab (terrain changes wait for their zone's heightmap).</summary>
+    internal void LoadWorld(string path)
+    {
+        if (!File.Exists(path)) return;
+        using (BinaryReader r = new BinaryReader(File.OpenRead(path)))
+            for (int n = r.ReadInt32(); n > 0; n--)
+            {
+                ZDO zdo = ZDO.Load(r, out Quaternion rotation);
+                if (!m_namedPrefabs.TryGetValue(zdo.GetPrefab(), out GameObject prefab)) continue;
+                ZNetView.s_loadedZDO = zdo;
+                UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), rotation);
+                ZNetView.s_loadedZDO = null;
+            }
     }
 
     /// <summary>The world closes: every networked object is unbound and destroyed.</summary>

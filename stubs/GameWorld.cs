@@ -5,9 +5,11 @@
 // SpawnSystem, HitData and DamageTypes.
 // Plain but working: a piece's creator and health, a ward's enabled flag and permitted players, a
 // door's state and a smelter's last update time live in the object's ZDO; heights are held in each
-// zone's heightmap grid (the world generator's ground plus the zone's terrain compiler's deltas).
+// zone's heightmap grid (the world generator's ground plus the zone's terrain compiler's deltas,
+// which it keeps in its ZDO, so they are saved with the world).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -421,6 +423,7 @@ public class Heightmap : MonoBehaviour
     public float m_scale = 1f;
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    private const string CompilerName = "_TerrainCompiler";
 
     private TerrainComp m_comp;
     /// <summary>null: rebuilt when next read.</summary>
@@ -429,7 +432,15 @@ public class Heightmap : MonoBehaviour
     /// <summary>The stand-in has no distant (low detail) heightmaps.</summary>
     public bool IsDistantLod { get { return false; } }
 
-    private void Awake() { s_heightmaps.Add(this); }
+    private void Awake()
+    {
+        s_heightmaps.Add(this);
+        // The zone's terrain changes saved with the world come back with it.
+        ZDO saved = ZDOMan.instance != null ? ZDOMan.instance.FindUnbound(CompilerName.GetStableHashCode(), transform.position) : null;
+        if (saved == null) return;
+        ZNetView.s_loadedZDO = saved;
+        GetAndCreateTerrainCompiler();
+    }
 
     private void OnDestroy() { s_heightmaps.Remove(this); }
 
@@ -497,7 +508,7 @@ public class Heightmap : MonoBehaviour
     public TerrainComp GetAndCreateTerrainCompiler()
     {
         if (m_comp != null) return m_comp;
-        GameObject go = new GameObject("_TerrainCompiler");
+        GameObject go = new GameObject(CompilerName);
         go.transform.position = transform.position;
         go.AddComponent<ZNetView>();
         m_comp = go.AddComponent<TerrainComp>();
@@ -512,6 +523,7 @@ public class Heightmap : MonoBehaviour
 /// is modified.</summary>
 public class TerrainComp : MonoBehaviour
 {
+    private const string DataKey = "terrain";
     private Heightmap m_hmap;
     private bool m_initialized;
     private float[] m_levelDelta;
@@ -525,14 +537,25 @@ public class TerrainComp : MonoBehaviour
         m_levelDelta = new float[n];
         m_smoothDelta = new float[n];
         m_modifiedHeight = new bool[n];
+        string saved = GetComponent<ZNetView>().GetZDO().GetString(DataKey);
+        if (saved.Length > 0)
+            using (BinaryReader r = new BinaryReader(new MemoryStream(Convert.FromBase64String(saved))))
+                for (int i = 0; i < n; i++) { m_levelDelta[i] = r.ReadSingle(); m_smoothDelta[i] = r.ReadSingle(); m_modifiedHeight[i] = r.ReadBoolean(); }
         m_initialized = true;
     }
 
     /// <summary>How much the compiler moves vertex i (0 where unmodified).</summary>
     public float GetHeightDelta(int i) { return m_modifiedHeight[i] ? m_levelDelta[i] + m_smoothDelta[i] : 0f; }
 
-    /// <summary>The changes take effect: the heightmap is rebuilt from them.</summary>
-    private void Save(bool pokeHeightmap) { m_hmap.Poke(0, !pokeHeightmap); }
+    /// <summary>The changes take effect: they are kept in the ZDO and the heightmap is rebuilt from them.</summary>
+    private void Save(bool pokeHeightmap)
+    {
+        MemoryStream data = new MemoryStream();
+        using (BinaryWriter w = new BinaryWriter(data))
+            for (int i = 0; i < m_levelDelta.Length; i++) { w.Write(m_levelDelta[i]); w.Write(m_smoothDelta[i]); w.Write(m_modifiedHeight[i]); }
+        GetComponent<ZNetView>().GetZDO().Set(DataKey, Convert.ToBase64String(data.ToArray()));
+        m_hmap.Poke(0, !pokeHeightmap);
+    }
 }
 
 /// <summary>The grass: only drawn, so there is nothing to rebuild.</summary>

@@ -25,6 +25,7 @@ public static class Host
     public static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" };
 
     static GameObject _world;
+    static string _root;
     static readonly Dictionary<string, ZNetPeer> Peers = new Dictionary<string, ZNetPeer>();
     static readonly Dictionary<string, Player> Remote = new Dictionary<string, Player>();
 
@@ -34,6 +35,7 @@ public static class Host
     /// found in the given assemblies as the mod loader does, and opens the first world.</summary>
     public static void Boot(string root, bool dedicated, string world, params Assembly[] plugins)
     {
+        _root = root;
         Paths.ConfigPath = Path.Combine(root, "config");
         Directory.CreateDirectory(Paths.ConfigPath);
         GUIManager.Headless = dedicated;
@@ -53,8 +55,8 @@ public static class Host
         OpenWorld(world);
     }
 
-    /// <summary>Opens a world: the network starts, the world loads and the local player spawns
-    /// with an empty inventory (host mode).</summary>
+    /// <summary>Opens a world: the network starts, the local player spawns with an empty inventory
+    /// (host mode) and the world's saved objects come back.</summary>
     public static void OpenWorld(string name)
     {
         if (_world != null) CloseWorld();
@@ -71,13 +73,15 @@ public static class Host
             Player p = game.SpawnPlayer(Vector3.zero);
             p.transform.position = Ground(0f, 0f);
         }
+        ZNetScene.instance.LoadWorld(WorldFile(name));
         Frames(2);
     }
 
-    /// <summary>Closes the world: the network shuts down, and everything in the world goes.</summary>
+    /// <summary>Closes the world: its objects are saved, the network shuts down, and everything in the world goes.</summary>
     public static void CloseWorld()
     {
         if (_world == null) return;
+        ZNetScene.instance.SaveWorld(WorldFile(ZNet.instance.GetWorldName()));
         foreach (Player p in Remote.Values) if (p != null) UnityEngine.Object.Destroy(p.gameObject);
         Remote.Clear();
         Peers.Clear();
@@ -91,6 +95,9 @@ public static class Host
         // The character goes at the end of the first frame; the game then runs without one (menus).
         Frames(2);
     }
+
+    /// <summary>The world's save in the game's folder: worlds/NAME.db.</summary>
+    static string WorldFile(string name) { return Path.Combine(_root, "worlds", name + ".db"); }
 
     public static void Frames(int n)
     {

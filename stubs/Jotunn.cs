@@ -69,7 +69,7 @@ namespace Jotunn.Entities
             Piece = PiecePrefab.GetComponent<Piece>();
             Piece.m_name = pieceConfig.Name;
             Piece.m_description = pieceConfig.Description;
-            if (pieceConfig.Requirements.Count > 0) Piece.m_resources = pieceConfig.Requirements.ToArray();
+            Piece.m_resources = pieceConfig.Requirements.ToArray();
         }
     }
 

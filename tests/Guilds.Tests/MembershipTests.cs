@@ -242,7 +242,8 @@ namespace Guilds.Tests
         {
             string w = GameFixture.NewWorld();
             Play(Wolves);
-            Play("click OVERVIEW", "fill 1 Meet at the mine", "click Save", "key Escape", "join Bob 5 5", "join Cara 5 5", Bears, "as Bob Guilds_Invite s:Cara");
+            Play("click OVERVIEW", "fill 1 Meet at the mine", "click Save", "key Escape", "join Bob 5 5", "join Cara 5 5", Bears, "as Bob Guilds_Invite s:Cara",
+                "spawn Wood 30", "spawn LeatherScraps 8", "spawn DeerHide 4", "spawn Resin 4", "build Guilds_Banner 60 60", "wait 3", "build Guilds_B_signpost 70 60", "wait 3");
             long bob = Pid("Bob");
             string o = Play("world " + w + "x", "world " + w, "wait 3", "key F9", "click GUILD LIST", "show", "key Escape");
             Assert.Contains("Guilds loaded: 2 guilds, 1 invitations.", o);
@@ -250,6 +251,9 @@ namespace Guilds.Tests
             Assert.Contains("[[BC] Bear Clan | Leader: Bob  ·  1 members  ·  0 online]", o);
             Assert.True(File.Exists(Path.Combine(GameFixture.ConfigDir, "Guilds", w + ".dat.bak")));
             Assert.Contains("Bob (" + bob + ") | INVITE Cara", Audit(w));
+            // The world's objects came back with it: past the banner's grace time the territory and the building stand.
+            using (new Later(0.05)) Assert.Contains("Guild signpost", Play("wait 60", "goto 70 58"));
+            Assert.DoesNotContain("BANNER LOST", Audit(w));
         }
 
         [Fact]

@@ -246,7 +246,8 @@ namespace Guilds.Tests
             {
                 Assert.Contains("[Chat] <color=orange>Ragnar</color>: plain", P("chat plain"));
                 BobJoinsWolves("3 3", 1);
-                Assert.DoesNotContain("Wolves", P("wait 1", "show"));
+                P("wait 1");
+                Assert.DoesNotContain("Wolves", P("show"));
             }
             finally { Plugin.ShowChatEmblems.Value = true; Plugin.ShowNameplateEmblems.Value = true; }
             Assert.Contains("Bob\nWolves\n", P("wait 1", "show").Replace("\r", ""));

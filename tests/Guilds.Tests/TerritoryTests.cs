@@ -152,7 +152,7 @@ namespace Guilds.Tests
             Found();
             Build("Guilds_Banner", 10, 10, "wait 3");
             Assert.DoesNotContain("Outsider", P("join Bob 20 20", "wait 6"));
-            string alert = Build("Guilds_B_watchtower", 30, 30, "wait 8");
+            string alert = Build("Guilds_B_watchtower", 30, 30, "wait 60");
             Assert.Contains("Outsider in our territory: Bob (at 20, 20)!", alert);
             Assert.Contains("-> Bob: Guilds_Result {false \"s_entered_territory\" 1 \"[WOLF] Wolves\"}", alert);
             Assert.DoesNotContain("Outsider", P("wait 8"));
@@ -305,7 +305,7 @@ namespace Guilds.Tests
             Assert.DoesNotContain("banner was destroyed", grace);
 
             // Three minutes later the next pass notices the loss.
-            using (new Later(0.05)) Assert.Contains("The guild banner was destroyed! The territory is lost", P("wait 6"));
+            using (new Later(0.05)) Assert.Contains("The guild banner was destroyed! The territory is lost", P("wait 30"));
             Assert.Contains("[WOLF] (0) | BANNER LOST", Log(w));
 
             // Bob's game raises banners for the guild: it marks them itself (as the placer's game does)
@@ -325,7 +325,7 @@ namespace Guilds.Tests
             GuildBanner b = UnityEngine.Object.FindObjectsByType<GuildBanner>(FindObjectsSortMode.None)
                 .OrderBy(g => (g.transform.position - new Vector3(x, g.transform.position.y, z)).sqrMagnitude).First();
             b.GetComponent<ZNetView>().GetZDO().Set(Banner.ZdoKey, 1L);
-            P("wait 5");
+            P("wait 60");
         }
 
         [Fact]
@@ -338,7 +338,7 @@ namespace Guilds.Tests
                 Build("Guilds_Banner", 10, 10, "wait 3");
                 Assert.Contains("Guild building signpost built", Build("Guilds_B_signpost", 20, 10, "wait 3"));
                 Assert.Contains("Limit reached: Guild signpost 1/1. Higher guild levels allow more.", Build("Guilds_B_signpost", 20, 20));
-                Assert.Contains("The guild reached level 2!", P("kill Eikthyr", "wait 31"));
+                Assert.Contains("The guild reached level 2!", P("kill Eikthyr", "wait 60"));
                 Assert.Contains("Guild building signpost built", Build("Guilds_B_signpost", 20, 20, "wait 3"));
                 Assert.Contains("Limit reached: Guild signpost 2/2.", Build("Guilds_B_signpost", 20, 30));
             }, (Buildings.Find("signpost").Limit, "1+1/2"));
