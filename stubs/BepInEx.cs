@@ -96,9 +96,18 @@ namespace BepInEx.Configuration
         }
     }
 
+    /// <summary>Where a setting stands in its file: section and key.</summary>
+    public class ConfigDefinition
+    {
+        public string Section { get; }
+        public string Key { get; }
+
+        public ConfigDefinition(string section, string key) { Section = section; Key = key; }
+    }
+
     public abstract class ConfigEntryBase
     {
-        internal string Section, Key;
+        public ConfigDefinition Definition { get; protected set; }
         internal ConfigDescription Description;
         public abstract object BoxedValue { get; set; }
     }
@@ -114,8 +123,7 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T value, ConfigDescription description)
         {
             _file = file;
-            Section = section;
-            Key = key;
+            Definition = new ConfigDefinition(section, key);
             Description = description;
             _value = Clamp(value);
         }
@@ -177,7 +185,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (_read.TryGetValue((section, key), out string text))
             {
-                try { value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+                try { value = (T)Parse(text, typeof(T)); }
                 catch (Exception) { } // unreadable: the default
             }
             var entry = new ConfigEntry<T>(this, section, key, value, description);
@@ -186,16 +194,31 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        private static object Parse(string text, Type type)
+        {
+            return type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Host: a setting changed from its text, as an in-game configuration manager does
+        /// (its SettingChanged fires); false when the file has no such setting.</summary>
+        internal bool Set(string section, string key, string text)
+        {
+            ConfigEntryBase entry = _entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
+            if (entry == null) return false;
+            entry.BoxedValue = Parse(text, entry.BoxedValue.GetType());
+            return true;
+        }
+
         internal void Save()
         {
             var sb = new StringBuilder();
-            foreach (var section in _entries.GroupBy(e => e.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+            foreach (var section in _entries.GroupBy(e => e.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 sb.Append('[').Append(section.Key).Append("]\n");
                 foreach (ConfigEntryBase e in section)
                 {
                     sb.Append("\n## ").Append(e.Description.Description).Append('\n');
-                    sb.Append(e.Key).Append(" = ").Append(Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture)).Append('\n');
+                    sb.Append(e.Definition.Key).Append(" = ").Append(Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture)).Append('\n');
                 }
                 sb.Append('\n');
             }

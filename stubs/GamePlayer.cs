@@ -66,9 +66,12 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned() { m_dead = false; }
 
-    // Nothing teleports here, and the host places pieces directly (PlaceAt), without a build mode.
+    // Host: the hammer is out (build mode) or put away.
+    internal bool m_inPlaceMode;
+
+    // Nothing teleports here; the host places pieces directly (PlaceAt), with the hammer out or not.
     public bool IsTeleporting() { return false; }
-    public bool InPlaceMode() { return false; }
+    public bool InPlaceMode() { return m_inPlaceMode; }
 
     private void Update()
     {

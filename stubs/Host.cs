@@ -26,6 +26,7 @@ public static class Host
 
     static GameObject _world;
     static string _root;
+    static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
     static readonly Dictionary<string, ZNetPeer> Peers = new Dictionary<string, ZNetPeer>();
     static readonly Dictionary<string, Player> Remote = new Dictionary<string, Player>();
 
@@ -40,7 +41,6 @@ public static class Host
         Directory.CreateDirectory(Paths.ConfigPath);
         GUIManager.Headless = dedicated;
         ZNet.Dedicated = dedicated;
-        ZNet.Admins.Add(ZNet.LocalHostName);
         if (!dedicated)
         {
             new GameObject("EventSystem").AddComponent<EventSystem>();
@@ -50,7 +50,7 @@ public static class Host
         foreach (Assembly a in plugins)
             foreach (Type t in a.GetTypes())
                 if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
-                    new GameObject(t.Name).AddComponent(t);
+                    Plugins.Add((BaseUnityPlugin)new GameObject(t.Name).AddComponent(t));
         PrefabManager.RaiseVanillaPrefabsAvailable();
         OpenWorld(world);
     }
@@ -61,6 +61,11 @@ public static class Host
     {
         if (_world != null) CloseWorld();
         ZNet.WorldName = name;
+        // The server's admins: the host, and each host name on a line of adminlist.txt in the game's folder.
+        ZNet.Admins.Clear();
+        ZNet.Admins.Add(ZNet.LocalHostName);
+        string admins = Path.Combine(_root, "adminlist.txt");
+        if (File.Exists(admins)) ZNet.Admins.AddRange(File.ReadAllLines(admins).Select(l => l.Trim()).Where(l => l.Length > 0));
         _world = new GameObject("_World");
         _world.AddComponent<ZNet>();
         VentureValheim.Progression.KeyManager.Instance.RegisterRpcs();
@@ -133,8 +138,8 @@ public static class Host
                 case "key": Key(a); break;
                 case "show": Show(); break;
                 case "click": Click(rest); break;
-                case "fill": Fill(int.Parse(a[1]), rest.Substring(rest.IndexOf(' ') + 1)); break;
-                case "tick": Tick(int.Parse(a[1])); break;
+                case "fill": EndTyping(); Fill(int.Parse(a[1]), rest.Substring(rest.IndexOf(' ') + 1)); break;
+                case "tick": EndTyping(); Tick(int.Parse(a[1])); break;
                 case "chat": Chat.instance.Submit(rest); break;
                 case "console":
                     if (global::Console.instance == null) Say("A dedicated server has no console.");
@@ -147,7 +152,15 @@ public static class Host
                         finally { global::Console.s_visible = was; }
                     }
                     break;
-                case "wait": Wait(F(a[1])); break;
+                case "wait":
+                    {
+                        bool dead = me != null && me.IsDead();
+                        Wait(F(a[1]));
+                        // The respawn comes while time passes.
+                        me = Player.m_localPlayer;
+                        if (dead && me != null && !me.IsDead()) Say("Respawned at " + Math.Round(me.transform.position.x) + " " + Math.Round(me.transform.position.z));
+                        break;
+                    }
                 case "goto": me.transform.position = Ground(F(a[1]), F(a[2])); HoverText(me); break;
                 case "build":
                     {
@@ -178,10 +191,11 @@ public static class Host
                     Game.instance.IncrementPlayerStat((PlayerStatType)Enum.Parse(typeof(PlayerStatType), a[1], true), a.Count > 2 ? F(a[2]) : 1f);
                     break;
                 case "kill": me.OnKilledEnemy(a[1], Bosses.Contains(a[1])); break;
-                case "die":
-                    me.Die();
-                    Wait(3f);
-                    if (Player.m_localPlayer != null) Say("Respawned at " + Math.Round(Player.m_localPlayer.transform.position.x) + " " + Math.Round(Player.m_localPlayer.transform.position.z));
+                case "die": me.Die(); break;
+                case "hammer": me.m_inPlaceMode = a[1] == "out"; break;
+                case "around": Around(me.transform.position, F(a[1])); break;
+                case "set":
+                    if (!Plugins.Any(p => p.Config.Set(a[1], a[2], string.Join(" ", a.Skip(3))))) Say("No such setting: " + a[1] + " / " + a[2]);
                     break;
                 case "pin": Minimap.instance.NamePin(Ground(F(a[1]), F(a[2])), Minimap.PinType.Icon0, rest.Substring(rest.IndexOf(' ', rest.IndexOf(' ') + 1) + 1)); break;
                 case "unpin":
@@ -243,6 +257,7 @@ public static class Host
     static void Key(List<string> a)
     {
         KeyCode key = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
+        if (key == KeyCode.Escape) EndTyping();
         Player me = Player.m_localPlayer;
         if (key == KeyCode.E && me != null)
         {
@@ -276,6 +291,28 @@ public static class Host
             case "store": StoreGui.s_visible = open; break;
             default: Say("No such screen: " + screen); break;
         }
+    }
+
+    /// <summary>"around R": the things in the world within R metres of the point, nearest first,
+    /// each where it is drawn (the middle of its lines and meshes, else its position).</summary>
+    static void Around(Vector3 at, float r)
+    {
+        var things = new List<(string name, Vector3 pos)>();
+        foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+        {
+            if (t == null || t.parent != null || !t.gameObject.activeInHierarchy || t.name.StartsWith("_") || t.GetComponent<Player>() != null) continue;
+            List<Vector3> points = new List<Vector3>();
+            foreach (LineRenderer line in t.GetComponentsInChildren<LineRenderer>(false))
+                for (int i = 0; i < line.positionCount; i++) points.Add(line.useWorldSpace ? line.GetPosition(i) : line.transform.TransformPoint(line.GetPosition(i)));
+            foreach (MeshFilter mesh in t.GetComponentsInChildren<MeshFilter>(false))
+                if (mesh.sharedMesh != null && mesh.GetComponent<Renderer>() != null) points.Add(mesh.transform.TransformPoint(mesh.sharedMesh.bounds.center));
+            // What is not drawn is in the world only as a networked object or an item.
+            if (points.Count == 0 && t.GetComponent<ZNetView>() == null && t.GetComponent<ItemDrop>() == null) continue;
+            Vector3 pos = points.Count == 0 ? t.position : points.Aggregate((x, y) => x + y) * (1f / points.Count);
+            if (Utils.DistanceXZ(pos, at) <= r) things.Add((Utils.GetPrefabName(t.gameObject), pos));
+        }
+        foreach (var thing in things.OrderBy(x => Utils.DistanceXZ(x.pos, at)))
+            Say("around: " + thing.name + " at " + Math.Round(thing.pos.x) + " " + Math.Round(thing.pos.z));
     }
 
     static IEnumerable<Piece> Hammer()
@@ -371,10 +408,13 @@ public static class Host
         return all;
     }
 
-    /// <summary>Prints the open windows, the HUD and the name plates: texts, [buttons] ([(greyed)] when not interactable),
+    /// <summary>Prints the game's open screens, the open windows, the HUD and the name plates: texts, [buttons] ([(greyed)] when not interactable),
     /// {n: input fields}, &lt;n: toggles&gt;, (icon: name) and (bar: n%).</summary>
     public static void Show()
     {
+        string[] screens = { Chat.s_focus ? "chat" : null, global::Console.s_visible ? "console" : null, Minimap.s_open ? "map" : null,
+            Menu.s_visible ? "menu" : null, InventoryGui.s_visible ? "inventory" : null, TextInput.s_visible ? "text" : null, StoreGui.s_visible ? "store" : null };
+        if (screens.Any(s => s != null)) Say("(open: " + string.Join(", ", screens.Where(s => s != null)) + ")");
         int fields = 0, toggles = 0;
         foreach (GameObject s in Screens()) Walk(s.transform, ref fields, ref toggles);
     }
@@ -413,20 +453,33 @@ public static class Host
         return System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]*>", "");
     }
 
+    /// <summary>"click TEXT" or "click TEXT #N": the first (N-th) such button.</summary>
     static void Click(string text)
     {
-        Button b = Visible<Button>().FirstOrDefault(x => x.IsInteractable() && Label(x.transform).Contains(text));
+        EndTyping();
+        System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(text, @"^(.*) #(\d+)$");
+        int n = m.Success ? int.Parse(m.Groups[2].Value) : 1;
+        if (m.Success) text = m.Groups[1].Value;
+        Button b = Visible<Button>().Where(x => x.IsInteractable() && Label(x.transform).Contains(text)).ElementAtOrDefault(n - 1);
         if (b == null) { Say("No button to click: " + text); return; }
         b.onClick.Invoke();
     }
 
+    /// <summary>The player types into the field, which keeps the keyboard until the next click or Escape.</summary>
     static void Fill(int n, string text)
     {
         InputField f = Visible<InputField>().ElementAtOrDefault(n - 1);
         if (f == null) { Say("No input field " + n); return; }
         f.ActivateInputField();
         f.text = text;
-        f.DeactivateInputField();
+    }
+
+    /// <summary>The field being typed into lets go of the keyboard.</summary>
+    static void EndTyping()
+    {
+        GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+        InputField f = selected != null ? selected.GetComponent<InputField>() : null;
+        if (f != null) f.DeactivateInputField();
     }
 
     static void Tick(int n)

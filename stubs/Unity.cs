@@ -1366,6 +1366,7 @@ namespace UnityEngine
         private Vector3[] m_Positions = new Vector3[0];
         public int positionCount { get { return m_Positions.Length; } set { Array.Resize(ref m_Positions, value); } }
         public void SetPositions(Vector3[] positions) { Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length)); }
+        public Vector3 GetPosition(int index) { return m_Positions[index]; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float widthMultiplier { get; set; } = 1f;

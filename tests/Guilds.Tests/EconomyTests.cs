@@ -66,6 +66,7 @@ namespace Guilds.Tests
             string took = P("click Warehouse", "click Wood", "fill 1 30", "click Take");
             Assert.Contains("Your inventory is full", took);
             Assert.DoesNotContain("inv: Wood", P("inv"));
+            Assert.Contains("around: Wood at 0 1", P("around 5"));
             string picked = Store("Stone");
             Assert.Contains("[TopLeft] Added Wood x30", picked);
             Assert.Contains("inv: Wood x30", P("inv"));
@@ -209,7 +210,7 @@ namespace Guilds.Tests
                 string win = P("key F9", "click OVERVIEW", "show", "click VAULT", "show");
                 Assert.Contains("Members: 1 / 20", win);
                 Assert.Contains("[Armory (0/20)]", win);
-                Assert.Contains("Respawned at 8 8", P("key Escape", "goto 30 -20", "die"));
+                Assert.Contains("Respawned at 8 8", P("key Escape", "goto 30 -20", "die", "wait 3"));
                 P("goto 5 6", "key E shift"); // the player's choice is kept between worlds: put it back
             }, specs.ToArray());
         }

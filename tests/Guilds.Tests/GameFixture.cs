@@ -43,13 +43,18 @@ namespace Guilds.Tests
             return Capture(() => { foreach (string l in lines) Host.Do(l); });
         }
 
-        /// <summary>Runs an action with these settings, then puts them back.</summary>
+        /// <summary>Runs an action with these settings changed in the game (the "set" action), then puts them back.</summary>
         public static void With(Action a, params (BepInEx.Configuration.ConfigEntryBase entry, object value)[] set)
         {
             object[] old = new object[set.Length];
-            for (int i = 0; i < set.Length; i++) { old[i] = set[i].entry.BoxedValue; set[i].entry.BoxedValue = set[i].value; }
+            for (int i = 0; i < set.Length; i++) { old[i] = set[i].entry.BoxedValue; Play(Set(set[i].entry, set[i].value)); }
             try { a(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].entry.BoxedValue = old[i]; }
+            finally { for (int i = 0; i < set.Length; i++) Play(Set(set[i].entry, old[i])); }
+        }
+
+        static string Set(BepInEx.Configuration.ConfigEntryBase entry, object value)
+        {
+            return "set \"" + entry.Definition.Section + "\" " + entry.Definition.Key + " \"" + Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) + "\"";
         }
 
         /// <summary>Starts the game anew as its own process (the example) in a folder, with the given

@@ -42,8 +42,10 @@ namespace Guilds.Tests
             o = Play("fill 1 bear clan", "click Found the guild", "show");
             Assert.Contains("Could not found the guild: A guild with that name already exists.", o);
             Assert.Contains("Inventory: 1000", o);
-            o = Play("fill 1 Iron Wolves", "click Found the guild", "show");
+            // The second pair of arrows chooses the emblem.
+            o = Play("fill 1 Iron Wolves", "click > #2", "click Found the guild", "show");
             Assert.Contains("The guild [IW] Iron Wolves has been founded!", o);
+            Assert.Contains("(icon: TrophyDeer)", o);
             Assert.Contains("Inventory: 0", o);
             Assert.Contains("[[BC] Bear Clan | Leader: Bob", Play("click GUILD LIST", "show", "key Escape"));
             Assert.Contains("Ragnar (1001) | CREATE guild #2 [IW] Iron Wolves cost 1000 (bank 0, inventory 1000)", Audit(w));
@@ -214,7 +216,12 @@ namespace Guilds.Tests
         [Fact]
         public void J12_GuildAdminForTheHostAndListedAdmins()
         {
-            string w = GameFixture.NewWorld();
+            // The server lists the first player to join (Bob) as an admin when the world opens.
+            string list = Path.Combine(GameFixture.Root, "adminlist.txt");
+            File.WriteAllText(list, "Steam_76561198000001001\n");
+            string w;
+            try { w = GameFixture.NewWorld(); }
+            finally { File.Delete(list); }
             Play(Wolves);
             Play("key Escape", "join Bob 5 5", "join Cara 5 5", Bears, "as Bob Guilds_Invite s:Cara", "as Cara Guilds_Respond l:1 b:true");
             string o = Play("console guildadmin list");
@@ -227,11 +234,8 @@ namespace Guilds.Tests
             Assert.Contains("[BB] Bear Brothers — leader Cara, 1 members", o);
             Assert.Contains("Unknown command. Use: list | disband <TAG>", o);
             // A remote player may use it only while his host name is on the admin list.
-            Assert.Contains(Res("Bob", false, "s_admin_only"), Play("as Bob Guilds_Admin \"s:disband BB\""));
-            string host = ZNet.instance.GetPeerByPlayerName("Bob").m_socket.GetHostName();
-            ZNet.Admins.Add(host);
-            try { o = Play("as Bob Guilds_Admin \"s:disband BB\""); }
-            finally { ZNet.Admins.Remove(host); }
+            Assert.Contains(Res("Cara", false, "s_admin_only"), Play("as Cara Guilds_Admin \"s:disband BB\""));
+            o = Play("as Bob Guilds_Admin \"s:disband BB\"");
             Assert.Contains(Res("Bob", true, "s_disbanded", "1 \"Bear Brothers\""), o);
             Assert.Contains("-> Cara: Guilds_ChatMsg {1 \"BB\" \"FFD27A\" \"\" \"\" \"g_disbanded\" 1 \"Bob (admin)\"}", o);
             Assert.Contains("Bob (admin) (" + Pid("Bob") + ") | ADMIN DISBAND guild #2 [BB] Bear Brothers", Audit(w));

@@ -93,17 +93,9 @@ namespace Guilds.Tests
         public void BuildingLimitsPaletteAndTexts()
         {
             var def = Buildings.Find("palisade");
-            string old = def.Limit.Value;
-            try
-            {
-                def.Limit.Value = "2+1/5";
-                Assert.Equal((2, 4), (def.LimitAt(4), def.LimitAt(12)));
-                def.Limit.Value = "3";
-                Assert.Equal(3, def.LimitAt(50));
-                def.Limit.Value = "x+1/0";
-                Assert.Equal(0, def.LimitAt(10));
-            }
-            finally { def.Limit.Value = old; }
+            GameFixture.With(() => Assert.Equal((2, 4), (def.LimitAt(4), def.LimitAt(12))), (def.Limit, "2+1/5"));
+            GameFixture.With(() => Assert.Equal(3, def.LimitAt(50)), (def.Limit, "3"));
+            GameFixture.With(() => Assert.Equal(0, def.LimitAt(10)), (def.Limit, "x+1/0"));
 
             Assert.True(Palette.IsValid("FFD27A"));
             Assert.False(Palette.IsValid("ffd27a"));

@@ -141,9 +141,7 @@ namespace Guilds.Tests
             Assert.Contains("(icon: TrophyBoar)\n[WLF] Level 1\n(bar: 0%)\n0 / 1000 XP\nOnline 2/2", bar);
             Assert.Contains("[WLF] Level 2\n(bar: 52%)\n652 / 1250 XP\nOnline 2/2", P("kill Eikthyr", "wait 31", "show").Replace("\r", ""));
 
-            Plugin.ShowGuildHud.Value = false;
-            try { Assert.DoesNotContain("Level", P("wait 1", "show")); }
-            finally { Plugin.ShowGuildHud.Value = true; }
+            GameFixture.With(() => Assert.DoesNotContain("Level", P("wait 1", "show")), (Plugin.ShowGuildHud, false));
             Assert.Contains("[WLF] Level 2", P("wait 1", "show"));
         }
 
@@ -229,27 +227,22 @@ namespace Guilds.Tests
         public void ChatOffAndTagOptions()
         {
             GameFixture.NewWorld();
-            Plugin.GuildChat.Value = false;
-            try
+            GameFixture.With(() =>
             {
                 FoundWolves();
                 Assert.Contains("Guild chat is disabled on this server.", P("chat /g hi"));
                 Assert.Contains("Guild chat is disabled on this server.", P("chat /g"));
                 P("join Bob 10 10");
                 Assert.Contains("-> Bob: Guilds_Result {false \"s_chat_off\" 0}", P("as Bob Guilds_Chat s:x"));
-            }
-            finally { Plugin.GuildChat.Value = true; }
+            }, (Plugin.GuildChat, false));
 
-            Plugin.ShowChatEmblems.Value = false;
-            Plugin.ShowNameplateEmblems.Value = false;
-            try
+            GameFixture.With(() =>
             {
                 Assert.Contains("[Chat] <color=orange>Ragnar</color>: plain", P("chat plain"));
                 BobJoinsWolves("3 3", 1);
                 P("wait 1");
                 Assert.DoesNotContain("Wolves", P("show"));
-            }
-            finally { Plugin.ShowChatEmblems.Value = true; Plugin.ShowNameplateEmblems.Value = true; }
+            }, (Plugin.ShowChatEmblems, false), (Plugin.ShowNameplateEmblems, false));
             Assert.Contains("Bob\nWolves\n", P("wait 1", "show").Replace("\r", ""));
         }
     }

@@ -49,21 +49,17 @@ namespace Guilds.Tests
             }
             GameFixture.Play("open inventory");
             Assert.True(Open());
-            Assert.False(InventoryGui.IsVisible());
+            Assert.DoesNotContain("inventory", GameFixture.Play("show"));
 
             // F9 while typing in a field of the window does not close it; Escape does.
-            GameFixture.Play("key F9", "click FOUND");
-            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
-            var field = GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.InputField>(false).First();
-            field.ActivateInputField();
-            GameFixture.Play("key F9");
+            GameFixture.Play("key F9", "click FOUND", "fill 1 Wolves", "key F9");
             Assert.True(GuildUI.IsOpen);
-            field.DeactivateInputField();
             GameFixture.Play("key Escape");
+            Assert.False(GuildUI.IsOpen);
 
-            Player.m_localPlayer.Die();
+            GameFixture.Play("die");
             Assert.False(Open());
-            GameFixture.Play("wait 3");
+            Assert.Contains("Respawned at 0 0", GameFixture.Play("wait 3"));
 
             // Without a local player (the world closes) the window closes.
             GameFixture.Play("key F9");
@@ -84,11 +80,8 @@ namespace Guilds.Tests
         public void LanguageChangeRebuildsTheOpenWindow()
         {
             GameFixture.NewWorld();
-            GameFixture.Play("key F9");
-            Plugin.Language.Value = GuildLanguage.Polish;
-            string pl = GameFixture.Play("show");
-            Plugin.Language.Value = GuildLanguage.English;
-            string en = GameFixture.Play("show", "key Escape");
+            string pl = GameFixture.Play("key F9", "set \"1 - Client\" Language Polish", "show");
+            string en = GameFixture.Play("set \"1 - Client\" Language English", "show", "key Escape");
             Assert.Contains("ZAŁÓŻ GILDIĘ", pl);
             Assert.Contains("FOUND A GUILD", en);
         }

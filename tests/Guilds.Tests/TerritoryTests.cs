@@ -48,14 +48,10 @@ namespace Guilds.Tests
 
         static Vector3 Me() { return Player.m_localPlayer.transform.position; }
 
-        static bool Drawn(string name)
-        {
-            return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Any(t => t != null && t.name == name);
-        }
-
+        /// <summary>How many of these stand in the world, as the player sees around.</summary>
         static int Count(string prefab)
         {
-            return UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Count(p => p != null && Utils.GetPrefabName(p.gameObject) == prefab);
+            return System.Text.RegularExpressions.Regex.Matches(P("around 1000"), "around: " + prefab + " at ").Count;
         }
 
         // ------------------------------------------------------------------ one test per job
@@ -76,7 +72,9 @@ namespace Guilds.Tests
             string hover = P("goto 10 8", "wait 1");
             Assert.Contains("[Hover] <color=#FFD27A>[WOLF] Wolves</color>\nLevel 1  ·  territory 70×70 m\n", hover);
             Assert.Contains("] Guild hall (upgrades)", hover);
-            Assert.True(Drawn("Guilds_Border_1") && Drawn("Guilds_Posts_1"));
+            string drawn = P("around 60");
+            Assert.Contains("around: Guilds_Border_1 at 10 10", drawn);
+            Assert.Contains("around: Guilds_Posts_1 at 10 10", drawn);
             Assert.Contains("Banner at 10, 10 — territory 70×70 m", P("key E", "show"));
             // The cloth follows the guild's colour.
             Assert.Contains("Guild banner at (10, 33, 10): [WOLF] colour FF8C42", P("click OVERVIEW", "click >", "click Save", "wait 3"));
@@ -103,7 +101,11 @@ namespace Guilds.Tests
             Assert.EndsWith("Open\n", door);
             Assert.Contains(denied, P("goto 45.5 14", "key E"));
             Assert.Equal(2, Count("wood_door") + Count("piece_chest_wood"));
-            Assert.True(Drawn("Guilds_Posts_1"));
+            string drawn = P("around 60");
+            Assert.Contains("around: Guilds_Posts_1 at 10 10", drawn);
+            // The border line shows while the hammer is out.
+            Assert.DoesNotContain("Guilds_Border_1", drawn);
+            Assert.Contains("around: Guilds_Border_1 at 10 10", P("hammer out", "wait 1", "around 60", "hammer away"));
         }
 
         [Fact]
@@ -114,13 +116,13 @@ namespace Guilds.Tests
             string kicked = P("console guildadmin kick BEAR Ragnar", "wait 4", "goto 20 10", "wait 1");
             Assert.Contains("[Center] The territory of <color=#5DA9FF>[BEAR] Bears</color> is closed to outsiders.", kicked);
             Assert.True(Mathf.Abs(Me().x - 10f) > 35f || Mathf.Abs(Me().z - 10f) > 35f);
-            Assert.True(Drawn("Guilds_Barrier_BEAR"));
+            Assert.Contains("around: Guilds_Barrier_BEAR at 10 10", P("around 100"));
 
             Found();
             string war = P("as Bob Guilds_Diplomacy l:2 i:5", "goto 20 10", "wait 1");
             Assert.Contains("[Center] Enemy territory: <color=#5DA9FF>[BEAR] Bears</color>! Your guilds are at war.", war);
             Assert.Equal(20f, Me().x, 2);
-            Assert.False(Drawn("Guilds_Barrier_BEAR"));
+            Assert.DoesNotContain("Guilds_Barrier_BEAR", P("around 100"));
             Assert.Contains("[TopLeft] You leave the territory of <color=#5DA9FF>[BEAR] Bears</color>", P("goto 100 10"));
         }
 
@@ -132,6 +134,7 @@ namespace Guilds.Tests
             P("goto 30 30", "spawn Beech1", "goto -15 20", "spawn Rock_3", "goto 10 5");
             string levelled = Build("Guilds_Banner", 10, 10, "wait 5");
             Assert.Contains("Cleared 2 trees, rocks and bushes in the guild territory.", levelled);
+            Assert.DoesNotContain("Beech1", P("around 100"));
             Assert.Contains("Levelling the territory of [WOLF] (70 m) at height 32.9.", levelled);
             Assert.Contains("[Center] The ground of the guild territory has been levelled.", levelled);
             float h = ZoneSystem.instance.GetGroundHeight(new Vector3(10f, 0f, 10f));
@@ -255,13 +258,13 @@ namespace Guilds.Tests
             {
                 Found();
                 Build("Guilds_Banner", 10, 10, "wait 3");
-                Assert.Contains("Respawned at 0 0", P("die"));
+                Assert.Contains("Respawned at 0 0", P("die", "wait 3"));
                 P("goto 10 8", "key E", "click Respawn at the banner", "click Buy level 1", "key Escape");
                 Assert.Contains("You will respawn at the guild banner.", P("key E shift"));
-                Assert.Contains("Respawned at 12 12", P("die"));
+                Assert.Contains("Respawned at 12 12", P("die", "wait 3"));
                 Build("Guilds_B_barracks", 30, 30, "wait 3");
                 Assert.Contains("You will respawn at these barracks.", P("goto 30 30", "key E"));
-                Assert.Contains("Respawned at 30 34", P("die"));
+                Assert.Contains("Respawned at 30 34", P("die", "wait 3"));
                 Assert.Contains("You will respawn at your bed again.", P("goto 30 30", "key E"));
             }, (Progress.FindUpgrade("respawn").Spec, "P1"));
         }
