@@ -575,8 +575,8 @@ namespace Guilds
                 }
                 mesh.colors32 = colours;
                 mesh.subMeshCount = 2;
-                mesh.SetTriangles(parts, 0);
-                mesh.SetTriangles(cloth, 1);
+                mesh.SetTriangles(cloth, 0);
+                mesh.SetTriangles(parts, 1);
                 mesh.RecalculateNormals();
                 mesh.RecalculateTangents();
                 mesh.RecalculateBounds();

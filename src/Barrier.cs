@@ -208,7 +208,7 @@ namespace Guilds
                 if (!visible.Contains(id)) gone.Add(id);
             foreach (long id in gone)
             {
-                if (Curtains[id] != null) UnityEngine.Object.Destroy(Curtains[id]);
+                if (Curtains[id] != null) { UnityEngine.Object.Destroy(Curtains[id].GetComponent<MeshFilter>().sharedMesh); UnityEngine.Object.Destroy(Curtains[id]); }
                 Curtains.Remove(id);
                 CurtainKeys.Remove(id);
             }
@@ -223,7 +223,7 @@ namespace Guilds
             // never matches, so it forces another rebuild on the next pass.
             if (CurtainKeys.TryGetValue(g.Id, out prior) && prior == key && Curtains.ContainsKey(g.Id)) return;
             GameObject prev;
-            if (Curtains.TryGetValue(g.Id, out prev) && prev != null) UnityEngine.Object.Destroy(prev);
+            if (Curtains.TryGetValue(g.Id, out prev) && prev != null) { UnityEngine.Object.Destroy(prev.GetComponent<MeshFilter>().sharedMesh); UnityEngine.Object.Destroy(prev); }
 
             if (_mat == null)
             {
@@ -304,7 +304,7 @@ namespace Guilds
         public static void Reset()
         {
             foreach (GameObject go in Curtains.Values)
-                if (go != null) UnityEngine.Object.Destroy(go);
+                if (go != null) { UnityEngine.Object.Destroy(go.GetComponent<MeshFilter>().sharedMesh); UnityEngine.Object.Destroy(go); }
             Curtains.Clear();
             CurtainKeys.Clear();
             _hasOutside = false;

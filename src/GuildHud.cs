@@ -40,7 +40,8 @@ namespace Guilds
             {
                 Plugin.Log.LogWarning("Guild HUD disabled after an error: " + e.Message);
                 // A timer of float.MaxValue never drains to zero, so after one failure the bar
-                // stays as it was and Refresh is not retried until the timer is set again.
+                // is hidden and Refresh is not retried until the timer is set again.
+                if (_root != null) _root.SetActive(false);
                 _timer = float.MaxValue;
             }
         }

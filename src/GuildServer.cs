@@ -1556,9 +1556,10 @@ namespace Guilds
                 {
                     var st = (PlayerStatType)pkg.ReadInt();
                     var v = pkg.ReadSingle();
-                    if (!Progress.IsTracked(st) || float.IsNaN(v) || v <= 0) continue;
+                    if (!Progress.IsTracked(st) || float.IsNaN(v) || v <= 0 || names.Contains(st)) continue;
                     // Cap one client's claim per report before that report is counted at
-                    // all — a single absurd number must not be able to skip achievements.
+                    // all — a single absurd number must not be able to skip achievements. A stat
+                    // counts once per report, as the client sends it.
                     v = Mathf.Min(v, Progress.Cap(st));
                     var key = st.ToString();
                     g.Stats.TryGetValue(key, out var old);

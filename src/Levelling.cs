@@ -246,9 +246,9 @@ internal static class Levelling
         if (comp == null) return;
         ZNetView nvc = comp.GetComponent<ZNetView>();
         if (nvc == null || !nvc.IsValid()) return;
-        // A compiler that has not loaded its saved data yet is skipped, since writing into it
-        // could be overwritten.
-        if (_fInit != null && !(bool)_fInit.GetValue(comp)) return;
+        // A compiler that has not loaded its saved data yet goes back to the end of the queue,
+        // since writing into it could be overwritten; it is levelled once it has loaded.
+        if (_fInit != null && !(bool)_fInit.GetValue(comp)) { _queue.Enqueue(hm); return; }
         if (!nvc.IsOwner()) nvc.ClaimOwnership();
 
         float[] level = (float[])_fLevel.GetValue(comp);

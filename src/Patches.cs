@@ -34,6 +34,7 @@ namespace Guilds
         private static void Spawned(Player __instance)
         {
             if (__instance != Player.m_localPlayer) return;
+            Territory._spawnWait = 0f;
             GuildClient.RequestRoster();
             GuildClient.RequestData();
         }

@@ -572,7 +572,7 @@ namespace Guilds
             catch { return true; }
         }
 
-        static float _spawnWait;
+        internal static float _spawnWait;
 
         // Respawn after death at the chosen barracks, or at the guild banner if unlocked and wanted;
         // waits up to 15s for the area to load, then falls back to the game's own spawn point.
@@ -581,8 +581,7 @@ namespace Guilds
             try
             {
                 var adl = Traverse.Create(__instance).Field("m_respawnAfterDeath").GetValue<bool>();
-                // This only applies to respawn after death. Resetting the wait here means a later
-                // death starts the 15s limit again from zero.
+                // This only applies to respawn after death.
                 if (!adl) { _spawnWait = 0f; return true; }
                 var g = GuildClient.MyGuild;
                 if (g == null) return true;
@@ -594,7 +593,8 @@ namespace Guilds
                 _spawnWait += dt;
                 // After 15s of waiting this returns true and the game picks its own spawn point.
                 // _spawnWait is not reset on this path, so later calls during the same respawn
-                // keep falling back too.
+                // keep falling back too; it is reset once the player has spawned (Patches), so a
+                // later death starts the 15s limit again from zero.
                 if (_spawnWait > 15f) return true;
                 var dest = bs ? bp : g.BannerPos;
                 // This moves the network reference point to the destination so that area streams

@@ -117,12 +117,14 @@ namespace Guilds.Tests
             Assert.Contains("[Center] The territory of <color=#5DA9FF>[BEAR] Bears</color> is closed to outsiders.", kicked);
             Assert.True(Mathf.Abs(Me().x - 10f) > 35f || Mathf.Abs(Me().z - 10f) > 35f);
             Assert.Contains("around: Guilds_Barrier_BEAR at 10 10", P("around 100"));
+            Mesh curtain = UnityEngine.Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None).First(f => f.name == "Guilds_Barrier_BEAR").sharedMesh;
 
             Found();
             string war = P("as Bob Guilds_Diplomacy l:2 i:5", "goto 20 10", "wait 1");
             Assert.Contains("[Center] Enemy territory: <color=#5DA9FF>[BEAR] Bears</color>! Your guilds are at war.", war);
             Assert.Equal(20f, Me().x, 2);
             Assert.DoesNotContain("Guilds_Barrier_BEAR", P("around 100"));
+            Assert.True(curtain == null); // the curtain's mesh goes with it
             Assert.Contains("[TopLeft] You leave the territory of <color=#5DA9FF>[BEAR] Bears</color>", P("goto 100 10"));
         }
 
