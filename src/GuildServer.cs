@@ -92,9 +92,9 @@ namespace Guilds
                     map[d.Id] = c + 1;
                     if (d.Id == "tower_stone" || d.Id == "watchtower")
                     {
-                        if (!TowerPositions.TryGetValue(gid, out var tl))
-                            TowerPositions[gid] = tl = new List<Vector3>();
-                        tl.Add(zdo.GetPosition());
+                        if (!TowerPositions.TryGetValue(gid, out var towers))
+                            TowerPositions[gid] = towers = new List<Vector3>();
+                        towers.Add(zdo.GetPosition());
                     }
                 }
             }
@@ -148,9 +148,9 @@ namespace Guilds
             }
             var pend = new Pending { Gid = g.Id, Kind = kind, Id = zid, Ticks = DateTime.UtcNow.Ticks };
             PendingBuildings.Add(pend);
-            var okp = new ZPackage();
-            okp.Write(zid);
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Guilds_BuildingOk", okp);
+            var ok = new ZPackage();
+            ok.Write(zid);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Guilds_BuildingOk", ok);
             g.AddLog(LogKind.Building, name, "", "", 0, kind);
             Save();
             Audit(name, pid, "BUILD [" + g.Tag + "] " + kind + " at " + pos);
@@ -652,9 +652,9 @@ namespace Guilds
                 var viewLog = g.Can(me, Perm.ViewLog);
                 p.Write(viewLog ? g.Log.Count : 0);
                 if (viewLog) foreach (var e in g.Log) e.Write(p);
-                var apps2 = Invites.FindAll(i => i.GuildId == g.Id);
-                p.Write(apps2.Count);
-                foreach (var i in apps2) i.Write(p);
+                var guildInvites = Invites.FindAll(i => i.GuildId == g.Id);
+                p.Write(guildInvites.Count);
+                foreach (var i in guildInvites) i.Write(p);
                 p.Write(g.Keys.Count);
                 WriteProgress(p, g);
             }
@@ -1103,10 +1103,10 @@ namespace Guilds
                 case RankOp.MoveUp:
                 case RankOp.MoveDown:
                 {
-                    var b2 = op == RankOp.MoveUp ? a - 1 : a + 1;
-                    if (Math.Min(a, b2) <= me.Rank || Math.Min(a, b2) < 1 || Math.Max(a, b2) >= g.Ranks.Count) { fail = "@s_no_perm"; break; }
-                    var tmp = g.Ranks[a]; g.Ranks[a] = g.Ranks[b2]; g.Ranks[b2] = tmp;
-                    foreach (var m in g.Members) { if (m.Rank == a) m.Rank = b2; else if (m.Rank == b2) m.Rank = a; }
+                    var b = op == RankOp.MoveUp ? a - 1 : a + 1;
+                    if (Math.Min(a, b) <= me.Rank || Math.Min(a, b) < 1 || Math.Max(a, b) >= g.Ranks.Count) { fail = "@s_no_perm"; break; }
+                    var tmp = g.Ranks[a]; g.Ranks[a] = g.Ranks[b]; g.Ranks[b] = tmp;
+                    foreach (var m in g.Members) { if (m.Rank == a) m.Rank = b; else if (m.Rank == b) m.Rank = a; }
                     break;
                 }
                 default:
@@ -1418,7 +1418,7 @@ namespace Guilds
 
         #endregion
 
-        #region XP and player stats (M2)
+        #region XP and player stats
 
         public static int MaxMembersOf(Guild g)
         {
@@ -1603,10 +1603,6 @@ namespace Guilds
             AddXp(g, (long)Math.Floor(xp), me);
         }
 
-        #endregion
-
-        #region XP and player stats (M3)
-
         public static void RPC_Donate(long sender, int amount)
         {
             if (!IsServer) return;
@@ -1635,7 +1631,7 @@ namespace Guilds
 
         #endregion
 
-        #region M4 banner and upgrades
+        #region Banner and upgrades
 
         public static void RPC_RegisterBanner(long sender, ZPackage pkg)
         {
@@ -1655,8 +1651,8 @@ namespace Guilds
             else { var clash = Overlap(g, pos, HalfSide(g, 0)); if (clash != null) fail = "s_banner_overlap|[" + clash.Tag + "] " + clash.Name; }
             if (fail != null)
             {
-                var pkg2 = new ZPackage(); pkg2.Write(zid); pkg2.Write("@" + fail);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Guilds_BannerRejected", pkg2);
+                var ack = new ZPackage(); ack.Write(zid); ack.Write("@" + fail);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Guilds_BannerRejected", ack);
                 return;
             }
             g.HasBanner = true; g.BannerId = zid; g.BannerPos = pos; g.BannerTicks = DateTime.UtcNow.Ticks;
@@ -1783,14 +1779,13 @@ namespace Guilds
                 }
             }
             if (fail != null) { Result(sender, false, "s_raw", fail); SendData(sender, pid); return; }
-            var c = cost;
-            g.SpentPoints += c.Points;
-            g.Coins -= c.Coins;
-            foreach (var kv in c.Items) TakeFromVault(g, kv.Key, kv.Value);
+            g.SpentPoints += cost.Points;
+            g.Coins -= cost.Coins;
+            foreach (var kv in cost.Items) TakeFromVault(g, kv.Key, kv.Value);
             g.Upgrades[id] = cur + 1;
             g.AddLog(LogKind.Upgrade, name, "", "", cur + 1, id);
             Save();
-            Audit(name, pid, "UPGRADE [" + g.Tag + "] " + id + " -> " + (cur + 1) + " (P" + c.Points + " C" + c.Coins + " items " + c.Items.Count + ")");
+            Audit(name, pid, "UPGRADE [" + g.Tag + "] " + id + " -> " + (cur + 1) + " (P" + cost.Points + " C" + cost.Coins + " items " + cost.Items.Count + ")");
             Result(sender, true, "s_upgraded", "@up_" + id, cur + 1);
             GuildSystem(g, Perm.None, "g_upgraded", name, "@up_" + id, cur + 1);
             BroadcastRoster();
@@ -1822,7 +1817,7 @@ namespace Guilds
 
         #endregion
 
-        #region M5 map pins
+        #region Map pins
 
         // Positions go to every online member of guilds with at least two members online.
         private static void BroadcastPositions()
@@ -1902,7 +1897,7 @@ namespace Guilds
 
         #endregion
 
-        #region M3 vault
+        #region Vault
 
         private static bool IsVaultBlocked(string prefab)
         {
@@ -2023,12 +2018,12 @@ namespace Guilds
         {
             if (!IsServer) return;
             EnsureLoaded();
-            int amount; bool frombank;
-            try { amount = pkg.ReadInt(); frombank = pkg.ReadBool(); } catch { return; }
+            int amount; bool fromBank;
+            try { amount = pkg.ReadInt(); fromBank = pkg.ReadBool(); } catch { return; }
             if (amount <= 0) return;
             // A failed deposit must not eat the player's coins — they go back where they
             // came from, same as item rejections.
-            long backCoins = frombank ? 0 : amount;
+            long backCoins = fromBank ? 0 : amount;
             if (!Resolve(sender, out var pid, out var name)) { SendBack(sender, backCoins, (ItemRecord)null); Result(sender, false, "s_unresolved"); return; }
             var g = GuildOf(pid);
             var me = g?.Find(pid);
@@ -2036,13 +2031,13 @@ namespace Guilds
             if (g == null) fail = "@s_not_member";
             else if (!g.Can(me, Perm.VaultDeposit)) fail = "@s_no_perm";
             else if (amount > 10000000) fail = "@s_bad_amount";
-            else if (frombank && !Market.Available) fail = "@s_no_market";
-            else if (frombank && !Market.TryDebit(pid, name, amount, "[" + g.Tag + "] " + g.Name)) fail = "@s_bank_low";
+            else if (fromBank && !Market.Available) fail = "@s_no_market";
+            else if (fromBank && !Market.TryDebit(pid, name, amount, "[" + g.Tag + "] " + g.Name)) fail = "@s_bank_low";
             if (fail != null) { SendBack(sender, backCoins, (ItemRecord)null); Result(sender, false, "s_raw", fail); SendData(sender, pid); return; }
             g.Coins += amount;
-            g.AddLog(LogKind.CoinsIn, name, "", "", amount, frombank ? "bank" : "");
+            g.AddLog(LogKind.CoinsIn, name, "", "", amount, fromBank ? "bank" : "");
             Save();
-            Audit(name, pid, "COINS IN [" + g.Tag + "] " + amount + (frombank ? " from bank" : "") + " | guild " + g.Coins);
+            Audit(name, pid, "COINS IN [" + g.Tag + "] " + amount + (fromBank ? " from bank" : "") + " | guild " + g.Coins);
             Result(sender, true, "s_coins_in", amount, g.Coins);
             SendData(sender, pid);
             PingMembers(g, sender);
@@ -2054,8 +2049,8 @@ namespace Guilds
         {
             if (!IsServer) return;
             EnsureLoaded();
-            int amount; bool tobank;
-            try { amount = pkg.ReadInt(); tobank = pkg.ReadBool(); } catch { return; }
+            int amount; bool toBank;
+            try { amount = pkg.ReadInt(); toBank = pkg.ReadBool(); } catch { return; }
             if (amount <= 0) return;
             if (!Resolve(sender, out var pid, out var name)) return;
             var g = GuildOf(pid);
@@ -2065,7 +2060,7 @@ namespace Guilds
             if (g == null) fail = "@s_not_member";
             else if (!g.Can(me, Perm.VaultCoins)) fail = "@s_no_perm";
             else if (g.Coins < amount) fail = "@s_guild_poor|" + g.Coins;
-            else if (tobank && !Market.Available) fail = "@s_no_market";
+            else if (toBank && !Market.Available) fail = "@s_no_market";
             else if (me.Rank != 0)
             {
                 var limit = me.Rank < g.Ranks.Count ? g.Ranks[me.Rank].DailyCoinLimit : 0;
@@ -2075,11 +2070,11 @@ namespace Guilds
             if (fail != null) { Result(sender, false, "s_raw", fail); SendData(sender, pid); return; }
             g.Coins -= amount;
             me.WithdrawnToday += amount;
-            if (tobank) Market.Credit(pid, name, amount, "[" + g.Tag + "] " + g.Name);
+            if (toBank) Market.Credit(pid, name, amount, "[" + g.Tag + "] " + g.Name);
             else SendBack(sender, amount, (ItemRecord)null);
-            g.AddLog(LogKind.CoinsOut, name, "", "", amount, tobank ? "bank" : "");
+            g.AddLog(LogKind.CoinsOut, name, "", "", amount, toBank ? "bank" : "");
             Save();
-            Audit(name, pid, "COINS OUT [" + g.Tag + "] " + amount + (tobank ? " to bank" : "") + " | guild " + g.Coins);
+            Audit(name, pid, "COINS OUT [" + g.Tag + "] " + amount + (toBank ? " to bank" : "") + " | guild " + g.Coins);
             Result(sender, true, "s_coins_out", amount, g.Coins);
             SendData(sender, pid);
             PingMembers(g, sender);
