@@ -339,7 +339,7 @@ namespace Guilds
             _title = Txt(t, Loc.T("title"), 38, Orange, GUIManager.Instance.NorseBold, TextAnchor.MiddleCenter);
             Place(_title.gameObject, 160f, 14f, 780f, 56f);
 
-            var coinsIcon = Img(t, "CoinsIcon", 800f, ListX, ListX, ListX, Color.white);
+            var coinsIcon = Img(t, "CoinsIcon", 800f, 30f, 30f, 30f, Color.white);
             coinsIcon.sprite = _coinSprite;
             coinsIcon.preserveAspect = true;
             _coins = Txt(t, "", 15, Beige, GUIManager.Instance.AveriaSerifBold, TextAnchor.MiddleLeft);
@@ -433,7 +433,7 @@ namespace Guilds
             var go = new GameObject("DiscordLink", typeof(RectTransform), typeof(Image), typeof(Button));
             go.layer = (int)Layer.UI;
             go.transform.SetParent(t, false);
-            Place(go, 28f, 26f, ListY, 34f);
+            Place(go, 28f, 26f, 150f, 34f);
             var bg = go.GetComponent<Image>();
             bg.color = new Color(0, 0, 0, 0.001f);      // clickable, but invisible
             var btn = go.GetComponent<Button>();
@@ -606,7 +606,7 @@ namespace Guilds
             _tbRanks.SetActive(_tab == Tab.Ranks);
             _leftInfoBg.SetActive(leftInfo);
             _scroll.SetActive(!leftInfo);
-            if (hasTools) Place(_scroll, ListX, ListY + 42f, ListW, ListH - 42f);
+            if (hasTools) Place(_scroll, ListX, ListY + ToolH, ListW, ListH - ToolH);
             else Place(_scroll, ListX, ListY, ListW, ListH);
 
             if (_tab != Tab.Vault) _vaultMode = VaultMode.Vault;
@@ -1029,8 +1029,9 @@ namespace Guilds
                 if (rel != Relation.Neutral && me.RelationSince.TryGetValue(g.Id, out since) && since > 0)
                     sub += " · " + Loc.T("d_since", Ago(since));
 
-                string right; Color col; bool hot;
-                right = RelationLabel(rel); col = RelationColor(rel); hot = false;
+                string right = RelationLabel(rel);
+                Color col = RelationColor(rel);
+                bool hot = false;
                 if (incoming != Proposal.None)
                 {
                     right = Loc.T(incoming == Proposal.Alliance ? "d_offer_alliance_in" : "d_offer_peace_in");
@@ -1186,7 +1187,7 @@ namespace Guilds
 
             // "Ranks"
             _tbRanks = Group(t, "TbRanks", ListX, ListY, ListW, 34f);
-            _newRankName = TextField(_tbRanks.transform, Loc.T("rank_placeholder"), 0f, 0f, 340f, 34f, 20, false);
+            _newRankName = TextField(_tbRanks.transform, Loc.T("rank_placeholder"), 0f, 0f, 340f, 34f, GuildServer.MaxRankName, false);
             _addRankBtn = Btn(_tbRanks.transform, Loc.T("btn_add_rank"), 348f, 0f, 252f, 34f, () =>
             {
                 string err = GuildClient.EditRanks(RankOp.Add, 0, _newRankName.text, Perm.None, 0);
@@ -1217,10 +1218,10 @@ namespace Guilds
             Text heading = Txt(ct, Loc.T("create_title"), 22, Orange, GUIManager.Instance.AveriaSerifBold, TextAnchor.MiddleLeft);
             Place(heading.gameObject, 0f, 8f, pw, 34f);
             Label(ct, Loc.T("lbl_name"), 0f, 52f, 110f);
-            _crName = TextField(ct, Loc.T("name_placeholder"), 116f, 52f, pw - 116f, 34f, 24, false);
+            _crName = TextField(ct, Loc.T("name_placeholder"), 116f, 52f, pw - 116f, 34f, GuildServer.NameMax, false);
             Label(ct, Loc.T("lbl_tag"), 0f, 94f, 110f);
-            _crTag = TextField(ct, "ABC", 116f, 94f, 90f, 34f, 4, false);
-            Text hint = Txt(ct, Loc.T("tag_hint", 2, 4), 14, Grey, GUIManager.Instance.AveriaSerif, TextAnchor.MiddleLeft);
+            _crTag = TextField(ct, "ABC", 116f, 94f, 90f, 34f, GuildServer.TagMax, false);
+            Text hint = Txt(ct, Loc.T("tag_hint", GuildServer.TagMin, GuildServer.TagMax), 14, Grey, GUIManager.Instance.AveriaSerif, TextAnchor.MiddleLeft);
             Place(hint.gameObject, 214f, 94f, pw - 214f, 34f);
 
             Label(ct, Loc.T("lbl_color"), 0f, 136f, 110f);
@@ -1256,9 +1257,9 @@ namespace Guilds
             Place(sectionTitle.gameObject, 0f, 6f, pw, 32f);
 
             Label(ot, Loc.T("lbl_motd"), 0f, 40f, pw);
-            _ovMotd = TextField(ot, Loc.T("motd_placeholder"), 0f, 70f, pw, 34f, 200, false);
+            _ovMotd = TextField(ot, Loc.T("motd_placeholder"), 0f, 70f, pw, 34f, GuildServer.MaxMotd, false);
             Label(ot, Loc.T("lbl_description"), 0f, 108f, pw);
-            _ovDesc = TextField(ot, Loc.T("desc_placeholder"), 0f, 138f, pw, 78f, 300, true);
+            _ovDesc = TextField(ot, Loc.T("desc_placeholder"), 0f, 138f, pw, 78f, GuildServer.MaxDescription, true);
 
             Label(ot, Loc.T("lbl_color"), 0f, 224f, 110f);
             _ovColL = Btn(ot, "<", 116f, 224f, 34f, 34f, () => { _ovColor = Cycle(_ovColor, -1, Palette.Colors.Length); UpdateOverviewPreview(); });
@@ -1275,8 +1276,8 @@ namespace Guilds
             Place(_ovEmblemName.gameObject, 254f, 270f, pw - 254f, 34f);
 
             Label(ot, Loc.T("lbl_name_tag"), 0f, 318f, 110f);
-            _ovName = TextField(ot, "", 116f, 318f, pw - 116f - 84f, 34f, 24, false);
-            _ovTag = TextField(ot, "", pw - 76f, 318f, 76f, 34f, 4, false);
+            _ovName = TextField(ot, "", 116f, 318f, pw - 116f - 84f, 34f, GuildServer.NameMax, false);
+            _ovTag = TextField(ot, "", pw - 76f, 318f, 76f, 34f, GuildServer.TagMax, false);
 
             _ovNote = Txt(ot, "", 14, Grey, GUIManager.Instance.AveriaSerif, TextAnchor.MiddleLeft);
             Place(_ovNote.gameObject, 0f, 356f, pw, 30f);
@@ -1310,26 +1311,26 @@ namespace Guilds
 
             // — Coins.
             _gCoins = Group(d, "Coins", 12f, 296f, pw, 190f);
-            Transform ot2 = _gCoins.transform;
-            Label(ot2, Loc.T("lbl_amount"), 0f, 0f, 100f);
-            _coinAmount = Field(ot2, 104f, 0f, 200f, 34f);
-            var coin = Img(ot2, "Coin", 310f, 3f, 28f, 28f, Color.white);
+            Transform coins = _gCoins.transform;
+            Label(coins, Loc.T("lbl_amount"), 0f, 0f, 100f);
+            _coinAmount = Field(coins, 104f, 0f, 200f, 34f);
+            var coin = Img(coins, "Coin", 310f, 3f, 28f, 28f, Color.white);
             coin.sprite = _coinSprite;
             coin.preserveAspect = true;
-            _cDeposit = Btn(ot2, Loc.T("btn_deposit"), 0f, 48f, half, 38f, () => OnCoins(true, false));
-            _cWithdraw = Btn(ot2, Loc.T("btn_withdraw"), half + 8f, 48f, half, 38f, () => OnCoins(false, false));
-            _cFromBank = Btn(ot2, Loc.T("btn_from_bank"), 0f, 94f, half, 38f, () => OnCoins(true, true));
+            _cDeposit = Btn(coins, Loc.T("btn_deposit"), 0f, 48f, half, 38f, () => OnCoins(true, false));
+            _cWithdraw = Btn(coins, Loc.T("btn_withdraw"), half + 8f, 48f, half, 38f, () => OnCoins(false, false));
+            _cFromBank = Btn(coins, Loc.T("btn_from_bank"), 0f, 94f, half, 38f, () => OnCoins(true, true));
             _coinAmount.onValueChanged.AddListener(v => { if (!_suppress) ShowDetail(); });
-            _cDonate = Btn(ot2, Loc.T("btn_donate"), 0f, 140f, pw, 38f, OnDonate);
-            _cToBank = Btn(ot2, Loc.T("btn_to_bank"), half + 8f, 94f, half, 38f, () => OnCoins(false, true));
+            _cDonate = Btn(coins, Loc.T("btn_donate"), 0f, 140f, pw, 38f, OnDonate);
+            _cToBank = Btn(coins, Loc.T("btn_to_bank"), half + 8f, 94f, half, 38f, () => OnCoins(false, true));
 
             // — Rank.
             _gRank = Group(d, "Rank", 12f, 0f, pw, ListH);
             Transform rt = _gRank.transform;
             _rTitle = Txt(rt, "", 22, Orange, GUIManager.Instance.AveriaSerifBold, TextAnchor.MiddleLeft);
             Place(_rTitle.gameObject, 0f, 6f, pw, 32f);
-            Label(rt, Loc.T("lbl_name"), 0f, ToolH, 110f);
-            _rName = TextField(rt, "", 116f, ToolH, pw - 116f, 34f, 20, false);
+            Label(rt, Loc.T("lbl_name"), 0f, 42f, 110f);
+            _rName = TextField(rt, "", 116f, 42f, pw - 116f, 34f, GuildServer.MaxRankName, false);
 
             for (int i = 0; i < PermOrder.Length; i++)
             {
@@ -1509,9 +1510,9 @@ namespace Guilds
                     foreach (LogEntry e in GuildClient.Log)
                     {
                         if (e.Kind != LogKind.CoinsIn && e.Kind != LogKind.CoinsOut) continue;
-                        bool inn = e.Kind == LogKind.CoinsIn;
+                        bool coinsIn = e.Kind == LogKind.CoinsIn;
                         AddRow("c:" + c, e, _coinSprite, LogText(e), Loc.T("ago", Ago(e.Ticks)),
-                               (inn ? "+" : "-") + e.Amount, inn ? Good : Bad, true, false);
+                               (coinsIn ? "+" : "-") + e.Amount, coinsIn ? Good : Bad, true, false);
                         c++;
                     }
                     if (c == 0) empty = GuildClient.ICan(Perm.ViewLog) ? Loc.T("no_coin_log") : Loc.T("log_hidden");
@@ -1634,7 +1635,7 @@ namespace Guilds
             int online = 0;
             foreach (MemberView m in GuildClient.GuildMembers) if (m.Online) online++;
             string heading = "<color=#FFD27A>";
-            var sb = "<size=24><color=#" + g.ColorHex + ">[" + g.Tag + "] " + g.Name + "</color></size>\n\n" +
+            var text = "<size=24><color=#" + g.ColorHex + ">[" + g.Tag + "] " + g.Name + "</color></size>\n\n" +
                      heading + Loc.T("lbl_motd") + "</color>\n" + (GuildClient.Motd.Length > 0 ? GuildClient.Motd : "<i>" + Loc.T("none") + "</i>") + "\n\n" +
                      heading + Loc.T("lbl_description") + "</color>\n" + (g.Description.Length > 0 ? g.Description : "<i>" + Loc.T("none") + "</i>") + "\n\n" +
                      heading + Loc.T("ov_guild") + "</color>\n" +
@@ -1650,13 +1651,13 @@ namespace Guilds
                      (g.HasBanner
                         ? Loc.T("ov_banner", Mathf.RoundToInt(g.BannerPos.x), Mathf.RoundToInt(g.BannerPos.z), Mathf.RoundToInt(g.Half * 2f))
                         : Loc.T("ov_no_banner"));
-            if (GuildClient.KeysCount > 0) sb += "\n" + Loc.T("shared_keys", GuildClient.KeysCount);
-            sb += "\n\n" + heading + Loc.T("ov_tips") + "</color>\n" +
+            if (GuildClient.KeysCount > 0) text += "\n" + Loc.T("shared_keys", GuildClient.KeysCount);
+            text += "\n\n" + heading + Loc.T("ov_tips") + "</color>\n" +
                   Loc.T("tip_chat");
-            if (GuildClient.WardsEnabled) sb += "\n" + Loc.T("tip_ward");
-            if (GuildClient.PinsEnabled) sb += "\n" + Loc.T("tip_pins");
-            if (!g.HasBanner) sb += "\n" + Loc.T("tip_banner");
-            _leftInfo.text = sb;
+            if (GuildClient.WardsEnabled) text += "\n" + Loc.T("tip_ward");
+            if (GuildClient.PinsEnabled) text += "\n" + Loc.T("tip_pins");
+            if (!g.HasBanner) text += "\n" + Loc.T("tip_banner");
+            _leftInfo.text = text;
         }
 
         private static void FillCreateLeft()
@@ -2033,11 +2034,11 @@ namespace Guilds
             else
             {
                 bool ok = GuildClient.ICan(Perm.VaultDeposit);
-                bool gear0 = ip.m_dropPrefab != null && VaultCat.IsGear(ip.m_dropPrefab.name);
+                bool gear = ip.m_dropPrefab != null && VaultCat.IsGear(ip.m_dropPrefab.name);
                 int holding = 0;
-                foreach (ItemView x in GuildClient.Vault) if (VaultCat.IsGear(x.Data.Prefab) == gear0) holding++;
-                int size = gear0 ? GuildClient.GearSlots : GuildClient.VaultSlots;
-                _itTotal.text = ok ? Loc.T(gear0 ? "armory_slots_left" : "warehouse_slots_left", Math.Max(0, size - holding)) : Loc.T("no_perm_deposit");
+                foreach (ItemView x in GuildClient.Vault) if (VaultCat.IsGear(x.Data.Prefab) == gear) holding++;
+                int size = gear ? GuildClient.GearSlots : GuildClient.VaultSlots;
+                _itTotal.text = ok ? Loc.T(gear ? "armory_slots_left" : "warehouse_slots_left", Math.Max(0, size - holding)) : Loc.T("no_perm_deposit");
                 SetBtn(_itAction, GuildClient.Busy ? Loc.T("btn_wait") : Loc.T("btn_store", n), ok);
             }
         }
@@ -2399,7 +2400,7 @@ namespace Guilds
             // itself, with the window opened from it.
             Player lp = Player.m_localPlayer;
             bool here = !GuildClient.UpgradeOnlyInTerritory
-                        || (FromBanner && lp != null && g.HasBanner && Vector3.Distance(lp.transform.position, g.BannerPos) <= 12f);
+                        || (FromBanner && lp != null && g.HasBanner && Vector3.Distance(lp.transform.position, g.BannerPos) <= Territory.BannerRange);
             string label = !g.HasBanner ? Loc.T("btn_need_banner")
                          : !owner ? Loc.T("btn_no_perm_banner")
                          : !here ? Loc.T("btn_use_banner")
