@@ -224,20 +224,20 @@ namespace Guilds
             // The bank covers as much as it can, and the character pays the rest. With a cost of
             // 500 and a bank balance of 200, 300 coins must be carried. When the market is off,
             // the whole cost comes from the inventory.
-            int fromMonster = (int)(CreateCost - fromBank);
-            if (CountCoins() < fromMonster)
+            int fromInventory = (int)(CreateCost - fromBank);
+            if (CountCoins() < fromInventory)
                 return Loc.T("c_poor", CreateCost);
             // Carried coins leave the inventory before the request is sent. The server is told
-            // through fromMonster how many were paid this way.
-            if (fromMonster > 0)
-                Player.m_localPlayer.GetInventory().RemoveItem("$item_coins", fromMonster);
+            // through fromInventory how many were paid this way.
+            if (fromInventory > 0)
+                Player.m_localPlayer.GetInventory().RemoveItem("$item_coins", fromInventory);
 
             ZPackage pkg = new ZPackage();
             pkg.Write(name);
             pkg.Write(tag);
             pkg.Write(color);
             pkg.Write(emblem);
-            pkg.Write(fromMonster);
+            pkg.Write(fromInventory);
             BusyUntil = Time.time + 5f;
             Send("Guilds_Create", pkg);
             return null;
@@ -491,11 +491,11 @@ namespace Guilds
                     int uc = pkg.ReadInt();
                     for (int j = 0; j < uc; j++) { string uid = pkg.ReadString(); g.Upgrades[uid] = pkg.ReadInt(); }
                     int kc = pkg.ReadInt();
-                    for (int j = 0; j < kc; j++) { string kkind = pkg.ReadString(); g.BuildCount[kkind] = pkg.ReadInt(); g.BuildLimit[kkind] = pkg.ReadInt(); }
-                    int rc2 = pkg.ReadInt();
-                    for (int j = 0; j < rc2; j++) { long gid = pkg.ReadLong(); g.Relations[gid] = (Relation)pkg.ReadInt(); g.RelationSince[gid] = pkg.ReadLong(); }
-                    int pc2 = pkg.ReadInt();
-                    for (int j = 0; j < pc2; j++) { long gid = pkg.ReadLong(); g.Proposals[gid] = (Proposal)pkg.ReadInt(); }
+                    for (int j = 0; j < kc; j++) { string kind = pkg.ReadString(); g.BuildCount[kind] = pkg.ReadInt(); g.BuildLimit[kind] = pkg.ReadInt(); }
+                    int relCount = pkg.ReadInt();
+                    for (int j = 0; j < relCount; j++) { long gid = pkg.ReadLong(); g.Relations[gid] = (Relation)pkg.ReadInt(); g.RelationSince[gid] = pkg.ReadLong(); }
+                    int propCount = pkg.ReadInt();
+                    for (int j = 0; j < propCount; j++) { long gid = pkg.ReadLong(); g.Proposals[gid] = (Proposal)pkg.ReadInt(); }
 
                     Guilds[g.Id] = g;
                     GuildList.Add(g);
