@@ -615,10 +615,10 @@ namespace Guilds
             {
                 Color32 o = _base[i];
                 // the backdrop stays a little lighter than pure black, following the art's own luma
-                float luma2 = (o.r + o.g + o.b) / 765f;
+                float artLuma = (o.r + o.g + o.b) / 765f;
                 // This is a smoothstep of the art's brightness between 0.2 and 0.8. The backdrop k
                 // therefore runs from 0.028 to 0.113. At luma 0.5, k is 0.0705.
-                float t = Mathf.Clamp01((luma2 - 0.2f) / 0.6f);
+                float t = Mathf.Clamp01((artLuma - 0.2f) / 0.6f);
                 float k = 0.028f + 0.085f * t * t * (3f - 2f * t);
                 // where the art's alpha shows the fabric, it takes the guild colour
                 float shown = Mathf.Clamp01((o.a / 255f - 0.18f) / 0.82f);
@@ -634,16 +634,16 @@ namespace Guilds
             {
                 PaintEmblem(px, Visuals.EmblemSprite(g.Emblem));
             }
-            Texture2D t2 = new Texture2D(_size, _size, TextureFormat.RGBA32, true);
-            t2.SetPixels32(px);
+            Texture2D tex = new Texture2D(_size, _size, TextureFormat.RGBA32, true);
+            tex.SetPixels32(px);
             // This builds mipmaps and drops the CPU copy. The texture cannot be read back
             // afterwards, which is why it is cached per look.
-            t2.Apply(true, true);
-            t2.wrapMode = TextureWrapMode.Clamp;
-            t2.anisoLevel = 4;
-            t2.name = "GuildBannerCloth_" + (g != null ? g.Tag : "none");
-            Cache[key] = t2;
-            return t2;
+            tex.Apply(true, true);
+            tex.wrapMode = TextureWrapMode.Clamp;
+            tex.anisoLevel = 4;
+            tex.name = "GuildBannerCloth_" + (g != null ? g.Tag : "none");
+            Cache[key] = tex;
+            return tex;
         }
 
         // Paints the emblem onto the cloth at its spot, with a pale halo round its strokes.
@@ -667,7 +667,7 @@ namespace Guilds
             // The texture's rows run bottom-up, so the vertical centre is 1 − EmblemVTop. For
             // example, a 1024 px cloth puts the emblem's centre at (510, 726) and its corner at
             // (345, 561).
-            int cx = Mathf.RoundToInt(EmblemU * _size), cy = Mathf.RoundToInt(0.7085f * _size);
+            int cx = Mathf.RoundToInt(EmblemU * _size), cy = Mathf.RoundToInt((1f - EmblemVTop) * _size);
             int x0 = cx - sz / 2, y0 = cy - sz / 2;
             for (int j = 0; j < sz; j++)
             {
@@ -706,10 +706,10 @@ namespace Guilds
                         continue;
                     }
                     Color32 o = px[ai];
-                    Color og = new Color(o.r / 255f, o.g / 255f, o.b / 255f);
+                    Color under = new Color(o.r / 255f, o.g / 255f, o.b / 255f);
                     // The halo pales the cloth, and the emblem's own colour is then blended over
                     // it by its alpha.
-                    Color glow = Color.Lerp(og, new Color(0.93f, 0.92f, 0.88f), Mathf.Clamp01(halo * 1.4f));
+                    Color glow = Color.Lerp(under, new Color(0.93f, 0.92f, 0.88f), Mathf.Clamp01(halo * 1.4f));
                     Color em = raw[j * sz + i];
                     Color col = Color.Lerp(glow, new Color(em.r, em.g, em.b), Mathf.Clamp01(a));
                     px[ai] = new Color32((byte)(col.r * 255f), (byte)(col.g * 255f), (byte)(col.b * 255f), 255);

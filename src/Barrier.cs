@@ -239,7 +239,7 @@ namespace Guilds
             // Corners -> edges sampled every two metres.
             float half = g.Half;
             Vector3 b = g.BannerPos;
-            List<Vector3> corner = new List<Vector3>();
+            List<Vector3> edge = new List<Vector3>();
             Vector3[] corners = { new Vector3(b.x - half, 0, b.z - half), new Vector3(b.x + half, 0, b.z - half), new Vector3(b.x + half, 0, b.z + half), new Vector3(b.x - half, 0, b.z + half) };
             for (int i = 0; i < 4; i++)
             {
@@ -247,10 +247,10 @@ namespace Guilds
                 // At least one segment per side; a 30 m side gives 15 segments of 2 m each.
                 int steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(a, c) / 2f));
                 for (int s = 0; s < steps; s++)
-                    corner.Add(Vector3.Lerp(a, c, s / (float)steps));
+                    edge.Add(Vector3.Lerp(a, c, s / (float)steps));
             }
             // The first point is repeated so the last strip closes the loop.
-            corner.Add(corner[0]);
+            edge.Add(edge[0]);
 
             List<Vector3> points = new List<Vector3>();
             List<Color> colors = new List<Color>();
@@ -258,19 +258,19 @@ namespace Guilds
             Color solid = g.Color; solid.a = 0.38f;
             Color airOut = g.Color; airOut.a = 0f;
 
-            for (int i = 0; i < corner.Count; i++)
+            for (int i = 0; i < edge.Count; i++)
             {
                 float gy;
-                if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(new Vector3(corner[i].x, 0f, corner[i].z), out gy))
+                if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(new Vector3(edge[i].x, 0f, edge[i].z), out gy))
                 {
                     // Terrain not loaded yet: the generated height, or failing that the banner's
                     // height, is used for now, and the curtain is marked for redrawing.
-                    gy = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(corner[i].x, corner[i].z) : b.y;
+                    gy = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(edge[i].x, edge[i].z) : b.y;
                     retryLater = true;
                 }
                 // From just below the ground up to the curtain's height, fading out towards the top.
-                points.Add(new Vector3(corner[i].x, gy - 0.5f, corner[i].z));
-                points.Add(new Vector3(corner[i].x, gy + h, corner[i].z));
+                points.Add(new Vector3(edge[i].x, gy - 0.5f, edge[i].z));
+                points.Add(new Vector3(edge[i].x, gy + h, edge[i].z));
                 colors.Add(solid);
                 colors.Add(airOut);
                 if (i == 0) continue;

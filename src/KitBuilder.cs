@@ -128,8 +128,7 @@ namespace Guilds
             // The prefab is checked here because Clone would return null and the bounds below
             // would fail on it.
             if (src == null) { if (!Missing.Contains(prefab)) { Missing.Add(prefab); } return; }
-            GameObject probe;
-            GameObject g = Clone(prefab, out probe);
+            GameObject g = Clone(prefab, out _);
             Bounds b = LocalBounds(g.transform, _holder.transform);
             // The probe copy serves only for measuring and is removed; Put makes the copy that
             // stays.
@@ -138,21 +137,21 @@ namespace Guilds
             // Example: a bounds centre of (0.5, 0.4, 0) with its bottom at -0.1, yaw 0, ground (2,
             // 0, 3) gives the pivot (1.5, 0.1, 3), so the bottom rests on the ground and the
             // centre sits over it.
-            this.Put(prefab, new Vector3(ground.x - c.x, ground.y - b.min.y, ground.z - c.z), yaw);
+            Put(prefab, new Vector3(ground.x - c.x, ground.y - b.min.y, ground.z - c.z), yaw);
         }
 
         /// <summary>The access point of a building: a vanilla sign with a box collider around it.</summary>
         public void Access(Vector3 center, float yaw)
         {
             Transform part = Group("Access");
-            GameObject si;
-            GameObject sign = Clone("sign_notext", out si);
+            GameObject src;
+            GameObject sign = Clone("sign_notext", out src);
             if (sign != null)
             {
                 sign.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
                 sign.transform.localPosition = center;
                 sign.transform.SetParent(part, false);
-                AddCost(si);
+                AddCost(src);
             }
 
             // A thin box over the sign, so the cursor hits the access point.

@@ -5,8 +5,8 @@ namespace Guilds;
 static class Layouts
 {
     /// <summary>
-    /// F is the floor level. Foundation places wood_floor at y = 0.5, and the sheds and stall put
-    /// furniture at 0.5 directly.
+    /// F is the floor level: Foundation places wood_floor at it, and the sheds and stall put
+    /// furniture on it directly.
     /// </summary>
     const float F = 0.5f;
     /// <summary>
@@ -37,7 +37,7 @@ static class Layouts
         }
         for (int i = 0; i < w / 2; i++)
             for (int j = 0; j < d / 2; j++)
-                k.Put("wood_floor", new Vector3(-hw + 1f + 2f * i, 0.5f, -hd + 1f + 2f * j), 0f);
+                k.Put("wood_floor", new Vector3(-hw + 1f + 2f * i, F, -hd + 1f + 2f * j), 0f);
     }
 
     static void StonePavement(KitBuilder k, int w, int d)
@@ -114,14 +114,14 @@ static class Layouts
             foreach (float v in vents)
                 if (Mathf.Abs(v - x) < 0.1f)
                     vent = true;
-            for (int k0 = 0; k0 < m + (overhang ? 1 : 0); k0++)
+            for (int row = 0; row < m + (overhang ? 1 : 0); row++)
             {
-                // A vent removes only the innermost row (k0 == 0) on both slopes of that column,
+                // A vent removes only the innermost row (row == 0) on both slopes of that column,
                 // which leaves an opening beside the ridge.
-                if (vent && k0 == 0)
+                if (vent && row == 0)
                     continue;
-                float z = 1f + 2f * k0;
-                float y = top + m - 1f - k0;
+                float z = 1f + 2f * row;
+                float y = top + m - 1f - row;
                 k.Put("wood_roof", new Vector3(x, y, z), 0f);
                 // The -z slope mirrors the +z slope by a 180 degree yaw at the same height.
                 k.Put("wood_roof", new Vector3(x, y, -z), 180f);
@@ -131,28 +131,28 @@ static class Layouts
     }
 
     /// <summary>
-    /// Gable ends fill the triangle under the roof at x = +/- w/2. Row i gets k2 = m - 1 - i half
-    /// walls and is capped by a sloped piece at top + k2. For d = 8 (m = 2), row z = 1 gets one
-    /// half wall at top + 0.5 and a cap at top + 1, and row z = 3 gets only a cap at top.
+    /// Gable ends fill the triangle under the roof at x = +/- w/2. Row i gets halfWalls = m - 1 - i
+    /// half walls and is capped by a sloped piece at top + halfWalls. For d = 8 (m = 2), row z = 1
+    /// gets one half wall at top + 0.5 and a cap at top + 1, and row z = 3 gets only a cap at top.
     /// </summary>
     static void Gables(KitBuilder k, int w, int d, float top)
     {
         int m = d / 4;
-        foreach (float X in new[] { -1f, 1f })
+        foreach (float sx in new[] { -1f, 1f })
         {
-            float x = X * w / 2f;
+            float x = sx * w / 2f;
             for (int i = 0; i < m; i++)
             {
                 float z = 1f + 2f * i;
-                int k2 = m - 1 - i;
-                for (int j = 0; j < k2; j++)
+                int halfWalls = m - 1 - i;
+                for (int j = 0; j < halfWalls; j++)
                 {
                     k.Put("wood_wall_half", new Vector3(x, top + 0.5f + j, z), 90f);
                     k.Put("wood_wall_half", new Vector3(x, top + 0.5f + j, -z), 90f);
                 }
-                k.Put("wood_wall_roof", new Vector3(x, top + k2, z), 90f);
+                k.Put("wood_wall_roof", new Vector3(x, top + halfWalls, z), 90f);
                 // The -z cap uses the opposite yaw so its slope faces the other way.
-                k.Put("wood_wall_roof", new Vector3(x, top + k2, -z), -90f);
+                k.Put("wood_wall_roof", new Vector3(x, top + halfWalls, -z), -90f);
             }
         }
     }
@@ -283,18 +283,18 @@ static class Layouts
     public static void Smithy(KitBuilder k)
     {
         Shed(k, 8);
-        k.Furnish("forge", new Vector3(-1.9f, 0.5f, -1f), 0);
-        k.Furnish("piece_workbench", new Vector3(1.7f, 0.5f, -0.6f), 0);
-        k.Furnish("piece_chest_wood", new Vector3(3.1f, 0.5f, 1.3f), 0);
+        k.Furnish("forge", new Vector3(-1.9f, F, -1f), 0);
+        k.Furnish("piece_workbench", new Vector3(1.7f, F, -0.6f), 0);
+        k.Furnish("piece_chest_wood", new Vector3(3.1f, F, 1.3f), 0);
         k.Access(new Vector3(-4f, 2.1f, 2 + 0.33f), 0);
     }
 
     public static void Workshop(KitBuilder k)
     {
         Shed(k, 8);
-        k.Furnish("piece_workbench", new Vector3(-1.9f, 0.5f, -0.6f), 0);
-        k.Furnish("piece_stonecutter", new Vector3(2f, 0.5f, -0.9f), 0);
-        k.Furnish("piece_chest_wood", new Vector3(3.1f, 0.5f, 1.3f), 0);
+        k.Furnish("piece_workbench", new Vector3(-1.9f, F, -0.6f), 0);
+        k.Furnish("piece_stonecutter", new Vector3(2f, F, -0.9f), 0);
+        k.Furnish("piece_chest_wood", new Vector3(3.1f, F, 1.3f), 0);
         k.Access(new Vector3(-4f, 2.1f, 2 + 0.33f), 0);
     }
 
@@ -406,9 +406,9 @@ static class Layouts
                 k.Put("wood_pole_log_4", new Vector3(sx * 2, 1.5f, sz * 2), 0f);
         Roof(k, 4, 4, H, true);
         Gables(k, 4, 4, H);
-        k.Furnish("piece_table", new Vector3(0, 0.5f, 1.1f), 0);
-        k.Furnish("piece_chest_wood", new Vector3(-1, 0.5f, -1.2f), 0);
-        k.Furnish("piece_chest_wood", new Vector3(1, 0.5f, -1.2f), 0);
+        k.Furnish("piece_table", new Vector3(0, F, 1.1f), 0);
+        k.Furnish("piece_chest_wood", new Vector3(-1, F, -1.2f), 0);
+        k.Furnish("piece_chest_wood", new Vector3(1, F, -1.2f), 0);
         k.Access(new Vector3(2, 2.1f, 2 + 0.33f), 0);
     }
 
