@@ -212,8 +212,7 @@ namespace Guilds
             string loc = Loc.T("b_" + Kind);
             if (g == null) return Localization.instance.Localize(loc + "\n<color=#9A9A9A>" + Loc.T("building_unowned") + "</color>");
             loc = "<color=#" + g.ColorHex + ">[" + g.Tag + "] " + g.Name + "</color>\n" + loc;
-            GuildInfo mineG;
-            bool mine = Mine(out mineG);
+            bool mine = Mine(out _);
             string use = "\n[<color=yellow><b>$KEY_Use</b></color>] ";
             switch (Kind)
             {

@@ -388,7 +388,7 @@ namespace Guilds
             { "g_intruder", "Outsider in our territory: {0} (at {1}, {2})!" },
             { "log_building", "{0} built {1}" }, { "perm_buildings", "Guild buildings" },
             { "perm_banner", "Banner and upgrades" }, { "perm_mappins", "Shared map pins" },
-            // --- guilds ++ : levels, banner, upgrades, perks, achievements ---
+            // --- levels, banner, upgrades, perks, achievements ---
             { "hud_level", "Level {0}" }, { "hud_online", "Online {0}/{1}" },
             { "tab_achievements", "ACHIEVEMENTS" },
             { "xp", "XP" }, { "max_level", "max level" },
@@ -876,7 +876,7 @@ namespace Guilds
             { "g_intruder", "Obcy na naszym terenie: {0} (na {1}, {2})!" },
             { "log_building", "{0} zbudował(a): {1}" }, { "perm_buildings", "Budynki gildii" },
             { "perm_banner", "Sztandar i ulepszenia" }, { "perm_mappins", "Wspólne znaczniki" },
-            // --- guilds++ ---
+            // --- poziomy, sztandar, ulepszenia, osiągnięcia ---
             { "hud_level", "Poziom {0}" }, { "hud_online", "Online {0}/{1}" },
             { "tab_achievements", "OSIĄGNIĘCIA" },
             { "xp", "PD" }, { "max_level", "maks. poziom" },

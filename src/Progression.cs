@@ -59,7 +59,7 @@ namespace Guilds
         private static void SendKey(long peer, string key)
         {
             if (peer == 0 || ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer, WapSetKeyRpc, new object[] { key });
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer, WapSetKeyRpc, key);
         }
 
         // Member discovered a new key: store it and share it with the rest of the guild.

@@ -37,10 +37,9 @@ namespace Guilds
         private static void IncrementStatEnemy(PlayerProfile __instance, string name, bool cheated)
         {
             if (cheated || !Mine(__instance)) return;
-            string key;
             // Names are compared as given, not by the normalised key. At most 5 distinct bosses
             // are held per batch.
-            if (Progress.IsBoss(name, out key) && !Bosses.Contains(name) && Bosses.Count < 5) Bosses.Add(name);
+            if (Progress.IsBoss(name, out _) && !Bosses.Contains(name) && Bosses.Count < 5) Bosses.Add(name);
         }
 
         public static void Update()
@@ -66,7 +65,7 @@ namespace Guilds
             foreach (string b in Bosses) pkg.Write(b);
             // The buffers are cleared before sending, so a lost RPC loses that batch.
             Pending.Clear(); Bosses.Clear();
-            ZRoutedRpc.instance.InvokeRoutedRPC(Rpc.ServerId(), "Guilds_Stats", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rpc.ServerId(), "Guilds_Stats", pkg);
         }
     }
 }

@@ -385,13 +385,13 @@ namespace Guilds
             lr.startColor = lr.endColor = col;
             lr.positionCount = pa.Length;
             lr.SetPositions(pa);
-            var over2 = lr.transform.childCount > 0 ? lr.transform.GetChild(0).GetComponent<LineRenderer>() : null;
-            if (over2 != null)
+            var throughLine = lr.transform.childCount > 0 ? lr.transform.GetChild(0).GetComponent<LineRenderer>() : null;
+            if (throughLine != null)
             {
                 var thin = g.Color; thin.a = 0.35f;
-                over2.startColor = over2.endColor = thin;
-                over2.positionCount = pa.Length;
-                over2.SetPositions(pa);
+                throughLine.startColor = throughLine.endColor = thin;
+                throughLine.positionCount = pa.Length;
+                throughLine.SetPositions(pa);
             }
         }
 
@@ -580,29 +580,29 @@ namespace Guilds
         {
             try
             {
-                var adl = Traverse.Create(__instance).Field("m_respawnAfterDeath").GetValue<bool>();
+                var afterDeath = Traverse.Create(__instance).Field("m_respawnAfterDeath").GetValue<bool>();
                 // This only applies to respawn after death.
-                if (!adl) { _spawnWait = 0f; return true; }
+                if (!afterDeath) { _spawnWait = 0f; return true; }
                 var g = GuildClient.MyGuild;
                 if (g == null) return true;
-                Vector3 bp;
-                bool bs = BarracksSpawn(g.Id, out bp);
+                Vector3 barracksPos;
+                bool toBarracks = BarracksSpawn(g.Id, out barracksPos);
                 // Without a barracks preference, banner respawn needs a banner, a respawn tier
                 // above zero and the preference to be turned on.
-                if (!bs && (!g.HasBanner || g.Tier("respawn") == 0 || !WantsBannerSpawn(g.Id))) return true;
+                if (!toBarracks && (!g.HasBanner || g.Tier("respawn") == 0 || !WantsBannerSpawn(g.Id))) return true;
                 _spawnWait += dt;
                 // After 15s of waiting this returns true and the game picks its own spawn point.
                 // _spawnWait is not reset on this path, so later calls during the same respawn
                 // keep falling back too; it is reset once the player has spawned (Patches), so a
                 // later death starts the 15s limit again from zero.
                 if (_spawnWait > 15f) return true;
-                var dest = bs ? bp : g.BannerPos;
+                var dest = toBarracks ? barracksPos : g.BannerPos;
                 // This moves the network reference point to the destination so that area streams
                 // in. Until it is ready the prefix returns a false result, and the game tries
                 // again on the next call.
                 ZNet.instance.SetReferencePosition(dest);
                 if (!ZNetScene.instance.IsAreaReady(dest)) { __result = false; return false; }
-                if (bs)
+                if (toBarracks)
                 {
                     // barracks gone after the area streamed → stale preference → don't hijack spawning on a dead point
                     var bld = GuildBuilding.Nearest(g.Id, "barracks", dest, 6f);
@@ -612,7 +612,7 @@ namespace Guilds
                     // itself.
                     dest = bld.transform.position + bld.transform.forward * 4.2f;
                 }
-                var spot = bs ? dest : dest + new Vector3(2.5f, 0f, 2.5f);
+                var spot = toBarracks ? dest : dest + new Vector3(2.5f, 0f, 2.5f);
                 // This lifts the spawn 0.3 above the ground at the final spot so the player does
                 // not start inside the terrain.
                 spot.y = ZoneSystem.instance.GetGroundHeight(spot) + 0.3f;

@@ -40,7 +40,7 @@ namespace Guilds
                 if (flash)
                 {
                     Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-                        Loc.T("territory_denied", new object[] { "[" + owner.Tag + "] " + owner.Name }), 0, null, false);
+                        Loc.T("territory_denied", "[" + owner.Tag + "] " + owner.Name), 0, null, false);
                 }
             }
             catch

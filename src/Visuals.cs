@@ -87,9 +87,9 @@ namespace Guilds
             try
             {
                 Shader shader = Shader.Find("TextMeshPro/Sprite");
-                if (shader == null && TMPro.TMP_Settings.defaultSpriteAsset != null && ((TMPro.TMP_Asset)TMPro.TMP_Settings.defaultSpriteAsset).material != null)
+                if (shader == null && TMPro.TMP_Settings.defaultSpriteAsset != null && TMPro.TMP_Settings.defaultSpriteAsset.material != null)
                 {
-                    shader = ((TMPro.TMP_Asset)TMPro.TMP_Settings.defaultSpriteAsset).material.shader;
+                    shader = TMPro.TMP_Settings.defaultSpriteAsset.material.shader;
                 }
                 if (shader == null)
                 {
@@ -164,7 +164,7 @@ namespace Guilds
 
                     TMPro.TMP_SpriteGlyph glyph = new TMPro.TMP_SpriteGlyph();
                     glyph.index = (uint)i;
-                    glyph.metrics = new GlyphMetrics(64f, 64f, 0f, 52.48f, 64f);
+                    glyph.metrics = new GlyphMetrics(Cell, Cell, 0f, 52.48f, Cell);
                     glyph.glyphRect = new GlyphRect(x, y, Cell, Cell);
                     glyph.scale = 1f;
                     glyph.atlasIndex = 0;
@@ -186,7 +186,7 @@ namespace Guilds
                 asset.spriteSheet = atlas;
                 Material material = new Material(shader);
                 material.SetTexture(TMPro.ShaderUtilities.ID_MainTex, atlas);
-                ((TMPro.TMP_Asset)asset).material = material;
+                asset.material = material;
                 asset.UpdateLookupTables();
                 _asset = asset;
                 // Resetting the hook makes the next HookChat attach the new asset to the chat
@@ -295,7 +295,7 @@ namespace Guilds
             {
                 return;
             }
-            _hudTimer = 0.30f; // @dev 0.3s cadence — the HUD stays responsive at a token cost
+            _hudTimer = 0.30f; // 0.3s cadence — the HUD stays responsive at a token cost
             try
             {
                 UpdateNameplates();
@@ -318,7 +318,7 @@ namespace Guilds
             }
             if (!_hudInit)
             {
-                // @dev resolved once — six reflections a second is waste, and the game's HudData
+                // resolved once — six reflections a second is waste, and the game's HudData
                 // class is internal, so the inner type is found by name
                 _hudInit = true;
                 _hudsField = AccessTools.Field(typeof(EnemyHud), "m_huds");
