@@ -12,7 +12,7 @@ namespace Guilds
         public const string RequestData = "Guilds_RequestData";
         public const string RequestRoster = "Guilds_RequestRoster";
         public const string Create = "Guilds_Create";
-        public const string InviteP = "Guilds_Invite";
+        public const string Invite = "Guilds_Invite";
         public const string Apply = "Guilds_Apply";
         public const string Respond = "Guilds_Respond";
         public const string Leave = "Guilds_Leave";
@@ -68,7 +68,7 @@ namespace Guilds
             rpc.Register(RequestData, GuildServer.RPC_RequestData);
             rpc.Register(RequestRoster, GuildServer.RPC_RequestRoster);
             rpc.Register<ZPackage>(Create, GuildServer.RPC_Create);
-            rpc.Register<string>(InviteP, GuildServer.RPC_Invite);
+            rpc.Register<string>(Invite, GuildServer.RPC_Invite);
             rpc.Register<long>(Apply, GuildServer.RPC_Apply);
             rpc.Register<ZPackage>(Respond, GuildServer.RPC_Respond);
             rpc.Register(Leave, GuildServer.RPC_Leave);
